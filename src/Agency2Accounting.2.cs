@@ -252,6 +252,128 @@ namespace JallaVo
             }
         }
 
+        private static void Do_SejourSelling()
+        {
+            FillSellingBack(0);
+            sednadataset.AccountingTrans.Clear();
+            int AccOwnerId = 0;
+            var invoices = from row in accdataset.NotTransferedSale.AsEnumerable()
+                           group row by new { row.Tarih, row.InvoiceNo, row.OperatorCode } into grp
+                           select grp;
+            foreach (var invoice in invoices)
+            {
+                AccOwnerId++;
+                int RowNo = 0;
+                decimal Total = 0;
+                decimal TotalCurr = 0;
+                AccDataSet.NotTransferedSaleRow first = invoice.First();
+                string Operator = first.OperatorCode;
+                string Currency = (string)first["CurencyCode"];
+                string Explain = first.InvoiceNo + " " + Convert.ToString(first["turopadi"]);
+                DataRow[] OperatorRows = DataSetAcc.Tables["SIOperatorCodes"].Select("SejourOperatorCode ='" + Operator + "' And Curr='" + Currency + "'");
+                if (OperatorRows.Length == 0 || Convert.ToString(OperatorRows[0]["AccountingCode"]).Trim().Length == 0)
+                {
+                    do_AddTanimKontrol(@"Cari Hesap Kodu Bulunamadı..." + Operator + " Dvz Cinsi :" + Currency);
+                    return;
+                }
+                RenlatorDataSet.AccountingTransRow OperatorRow = do_NewRow_SellingTrans(AccOwnerId, RowNo, 2, (string)OperatorRows[0]["AccountingCode"], Explain, first, 0);
+                foreach (AccDataSet.NotTransferedSaleRow row in invoice)
+                {
+                    int Type = Convert.ToInt32(row["Type"]);
+                    int VatRatio = (int)V_DataRow_Paramaters[Type == 3 ? "IncExtraVat" : Type == 2 ? "IncTransVat" : "IncAccVat"];
+                    decimal Amount = Math.Round(Convert.ToDecimal(row["LocalAmount"]), 2);
+                    decimal AmountCurr = Math.Round(Convert.ToDecimal(row["CurrAmount"]), 2);
+                    bool IsReturn = Amount < 0;
+                    decimal Vat = Math.Round(Amount - Amount / (Convert.ToDecimal(VatRatio) / 100 + 1), 2);
+                    decimal VatCurr = Math.Round(AmountCurr - AmountCurr / (Convert.ToDecimal(VatRatio) / 100 + 1), 2);
+
+                    string Filter = ((int)V_DataRow_Paramaters["UseIncExpHotel"] == 0 ? "SejourOperatorCode ='" + Operator + "'" : "SejourHotelCode ='" + Convert.ToString(row["Hotel"]).Replace("'", "''") + "'") + " And Curr='" + (string)row["CurencyCode"] + "'";
+                    if ((int)V_DataRow_Paramaters["UseRegion"] == 1)
+                    {
+                        Filter += " And RegionCode='" + Convert.ToString(row["Region"]) + "'";
+                    }
+                    DataRow[] DrsSIIncExpCodes = DataSetAcc.Tables["SIIncExpCodes"].Select(Filter);
+                    string AccColumn = IsReturn ? (Type == 2 ? "IncTransReturnAccCode" : "IncReturnAcCode") : (Type == 3 ? "IncExtAcCode" : Type == 2 ? "IncTransAccCode" : "IncAccCode");
+                    string AccCode = DrsSIIncExpCodes.Length == 0 ? "" : Convert.ToString(DrsSIIncExpCodes[0][AccColumn]);
+                    if (AccCode.Trim().Length == 0)
+                    {
+                        do_AddTanimKontrol(@"Gelir Gider  Hesap Kodu Bulunamadı..." + Operator + " Dvz Cinsi :" + (string)row["CurencyCode"]);
+                        return;
+                    }
+                    RenlatorDataSet.AccountingTransRow IncomeRow = do_NewRow_SellingTrans(AccOwnerId, ++RowNo, 0, AccCode, Explain, row, VatRatio);
+                    do_SetSide(IncomeRow, Amount - Vat, AmountCurr - VatCurr, true);
+                    IncomeRow.VatSum = Math.Abs(Vat);
+                    IncomeRow.VatCurrSum = Math.Abs(VatCurr);
+                    if (VatRatio != 0)
+                    {
+                        string VatAccCode = V_DataTable_VatRatioParam.Select(" Vat = " + VatRatio.ToString())[0][IsReturn ? "SellingReturn" : "Selling"].ToString();
+                        RenlatorDataSet.AccountingTransRow VatRow = do_NewRow_SellingTrans(AccOwnerId, ++RowNo, 1, VatAccCode, Explain, row, VatRatio);
+                        do_SetSide(VatRow, Vat, VatCurr, true);
+                    }
+                    Total += Amount;
+                    TotalCurr += AmountCurr;
+                }
+                do_SetSide(OperatorRow, Total, TotalCurr, false);
+            }
+        }
+
+        private static RenlatorDataSet.AccountingTransRow do_NewRow_SellingTrans(int AccOwnerId, int RowNo, int ActionType, string AccountingCode, string Remark, AccDataSet.NotTransferedSaleRow row, int VatRatio)
+        {
+            RenlatorDataSet.AccountingTransRow TransRow = sednadataset.AccountingTrans.NewAccountingTransRow();
+            TransRow.AccOwnerId = AccOwnerId;
+            TransRow.RowNo = RowNo;
+            TransRow.ActionType = ActionType;
+            TransRow.AccountingCode = AccountingCode;
+            TransRow.Remark1 = Remark;
+            TransRow.Remark2 = "";
+            TransRow.Curr = (string)row["CurencyCode"];
+            TransRow.Rate = Convert.ToDecimal(row["Rate"]);
+            TransRow.DocumentNo = row.InvoiceNo;
+            TransRow.DueDate = row.Tarih;
+            TransRow.CheckinDate = (DateTime)row["CheckinDate"];
+            TransRow.CheckoutDate = (DateTime)row["CheckOutDate"];
+            TransRow.Company = P_V_Company;
+            TransRow.Code1 = TransRow.Code2 = TransRow.Code3 = TransRow.Code4 = TransRow.Code5 = TransRow.Code6 = TransRow.Code7 = "";
+            TransRow.Code8 = row.OperatorCode;
+            TransRow.Code9 = Convert.ToString(row["Region"]);
+            TransRow.Code12 = 0;
+            TransRow.Cost = 0;
+            TransRow.VatRatio = VatRatio;
+            TransRow.Debit = TransRow.Credit = TransRow.CurrDebit = TransRow.CurrCredit = 0;
+            TransRow.Ammount = TransRow.UnitPrice = TransRow.CurrUnitPrice = TransRow.VatSum = TransRow.VatCurrSum = 0;
+            sednadataset.AccountingTrans.Rows.Add(TransRow);
+            return TransRow;
+        }
+
+        private static void do_SetSide(RenlatorDataSet.AccountingTransRow TransRow, decimal Amount, decimal AmountCurr, bool Credit)
+        {
+            if (Amount < 0)
+            {
+                Credit = !Credit;
+            }
+            if (Credit)
+            {
+                TransRow.Credit = Math.Abs(Amount);
+                TransRow.CurrCredit = Math.Abs(AmountCurr);
+            }
+            else
+            {
+                TransRow.Debit = Math.Abs(Amount);
+                TransRow.CurrDebit = Math.Abs(AmountCurr);
+            }
+        }
+
+        private static void do_AddTanimKontrol(string Message)
+        {
+            ResultMessage rm = new ResultMessage();
+            rm.ficheNo = "0";
+            rm.resType = 7;
+            rm.resDescription = "Tanım Kontrol";
+            rm.message = Message;
+            omess.Add(rm);
+            V_Error = true;
+        }
+
         private static void  SejourSellingTransfer()
         {
             int localat = 0;

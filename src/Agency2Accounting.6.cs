@@ -249,6 +249,31 @@ namespace JallaVo
             return V_AccName;
 
         }
+
+        private static bool IsPeriodLocked(string Company, DateTime date)
+        {
+            SqlCommand oCommand = GenericDataAccess.SqlCreateCommand(P_ConnStr);
+            oCommand.CommandText = "Select Count(*) From PeriodLock Where Company=@Company and BeginDate<=@Date and EndDate>=@Date";
+            oCommand.Parameters.Add("Company", SqlDbType.VarChar).Value = Company;
+            oCommand.Parameters.Add("Date", SqlDbType.DateTime).Value = date.Date;
+            return Convert.ToInt32(GenericDataAccess.ExecuteScalar(oCommand)) > 0;
+        }
+
+        private static string Get_EInvoiceNo(SqlCommand oCommand, int EArchive, int Step, string Company, DateTime date)
+        {
+            oCommand.CommandText = "Update EInvoiceSeries Set LastNo = LastNo + @Step Where Company=@Company and EArchive=@EArchive and InvYear=@InvYear";
+            oCommand.Parameters.Clear();
+            oCommand.Parameters.Add("Step", SqlDbType.Int).Value = Step;
+            oCommand.Parameters.Add("Company", SqlDbType.VarChar).Value = Company;
+            oCommand.Parameters.Add("EArchive", SqlDbType.Int).Value = EArchive;
+            oCommand.Parameters.Add("InvYear", SqlDbType.Int).Value = date.Year;
+            GenericDataAccess.ExecuteScalar(oCommand);
+            oCommand.CommandText = "Select Series, LastNo From EInvoiceSeries Where Company=@Company and EArchive=@EArchive and InvYear=@InvYear";
+            System.Data.DataTable dt = GenericDataAccess.ExecuteSelectCommand(oCommand);
+            oCommand.Parameters.Clear();
+            if (dt.Rows.Count == 0) throw new Exception("E-Fatura Seri Tanımı Bulunamadı " + Company + " " + date.Year);
+            return (string)dt.Rows[0]["Series"] + date.Year + ((int)dt.Rows[0]["LastNo"]).ToString("000000000");
+        }
         #endregion
     }
 

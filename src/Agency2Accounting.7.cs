@@ -861,5 +861,27 @@ namespace JallaVo
 				transmessage = "Entegrasyon Hata";
 			}
 		}
+		private static void WriteVirement(DataRow[] rows, int AccOwnerId, SqlCommand getidCommand, SqlTransaction trans, SqlConnection conn, DateTime InvoiceDate)
+		{
+			foreach (DataRow row in rows)
+			{
+				row["AccOwnerId"] = AccOwnerId;
+				decimal curCRate = 0;
+				if (((decimal)row["DebitCurr"] + (decimal)row["CreditCurr"]) > 0)
+				{
+					curCRate = System.Math.Round(((decimal)row["Debit"] + (decimal)row["Credit"]) / ((decimal)row["DebitCurr"] + (decimal)row["CreditCurr"]), 6);
+				}
+				row["AccTransId"] = do_Insert_AccountingTrans(conn, trans, AccOwnerId, 0, (string)row["Remark"], "", (decimal)row["Debit"]
+															, (decimal)row["Credit"], (string)row["Currency"], curCRate
+															, (decimal)row["DebitCurr"], (decimal)row["CreditCurr"], (string)row["InvoiceNo"]
+															, 0, "", "", Convert.ToString(row["Code3"]), "", "", "", ""
+															, "", (string)row["Code9"], "RenlatorAgency", 0, (decimal)(int)row["Code12"], 0, (int)row["CostCenter"], 0
+															, (string)row["Company"], null, "", (string)row["AccCode"]
+															, (string)V_DataRow_Paramaters["AuthBCode"], 0, 0, (int)row["VatRatio"]
+															, 0, 0, 0, 1, 0, 0
+															, 0, (int)row["OrderNo"], 0, 0, 0, "", 0, InvoiceDate, 0, 0
+															, 0, (DateTime)row["CInDate"], (DateTime)row["COutDate"], "A", "", "0", "", "2", InvoiceDate);
+			}
+		}
 	}
 }

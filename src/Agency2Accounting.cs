@@ -15,6 +15,38 @@ namespace JallaVo
         private static DataRow V_DataRow_Paramaters;
         #endregion
 
+        #region Variables
+        private static String P_AgencyConnStr;
+        private static String P_ConnStr;
+        private static DateTime P_InvoiceDate;
+        private static String P_InvoiceNo;
+        private static String P_Hotel;
+        private static int P_TransferCost;
+        private static String P_V_Company;
+        private static String P_Operator;
+        private static String V_TransferType_Selling;
+        private static String V_TransferType_Buying;
+        private static int V_CurrCalcType;
+        private static String V_SysCurrencyCode;
+        private static String V_UserCode;
+        private static String VP_SejourServer;
+        private static String transmessage;
+        private static bool V_Error;
+        private static int Eledger;
+        private static bool OnlyTransfer;
+        private static System.Collections.Generic.List<ResultMessage> omess;
+        #endregion
+
+        #region DataTables
+        private static DataTable AccFiche;
+        private static DataTable V_DataTable_Transfered;
+        private static DataTable V_DataTable_NotTransfered;
+        private static DataTable V_DataTable_VatRatioParam;
+        private static DataSet DataSetAcc;
+        private static AccDataSet accdataset;
+        private static RenlatorDataSet sednadataset;
+        #endregion
+
 
         #region SellingBack
 
@@ -559,7 +591,7 @@ namespace JallaVo
 
         #region FillSellingBack
 
-        private static void FillSellingBack()
+        private static void FillSellingBack(int AccInt = 1)
         {
             SqlCommand cmdAgency = GenericDataAccess.SqlCreateCommandAgency(P_AgencyConnStr);
             SqlCommand cmdAcc = GenericDataAccess.SqlCreateCommandAgency(P_ConnStr);
@@ -670,7 +702,7 @@ namespace JallaVo
                 }
             }
 
-            cmdAgency.Parameters.Add("AccInt", System.Data.SqlDbType.Int).Value = 1;
+            cmdAgency.Parameters.Add("AccInt", System.Data.SqlDbType.Int).Value = AccInt;
             V_DataTable_NotTransfered = GenericDataAccess.ExecuteSelectCommand(cmdAgency);
             DataTableReader reader = new DataTableReader(V_DataTable_NotTransfered);
             accdataset.NotTransferedSale.Load(reader);
