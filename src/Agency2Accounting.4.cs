@@ -18,6 +18,8 @@ namespace JallaVo
             SqlCommand xcommand = GenericDataAccess.SqlCreateCommand(P_ConnStr);
             xcommand.CommandText = "Select top 1  DeletedParameter from Parameter";
             int DeletedProcesType = Convert.ToInt32(GenericDataAccess.ExecuteScalar(xcommand));
+            xcommand.CommandText = "Select top 1 IsNull(Eledger,0) from Parameter";
+            Eledger = Convert.ToInt32(GenericDataAccess.ExecuteScalar(xcommand));
             V_Error = false;
             SqlConnection AccConnection = new SqlConnection(P_ConnStr);
             SqlConnection AgnConnection = new SqlConnection(P_AgencyConnStr);
@@ -138,6 +140,7 @@ namespace JallaVo
                                 mess.resDescription = "İşlem Kontrolü";
                                 mess.message = "E-Fatura Aşamasında Kayıtlar Mevcut";
                                 omess.Add(mess);
+                                V_Error = true;
                                 return;
                             }
                         }
@@ -168,6 +171,16 @@ namespace JallaVo
                                 UpdateAccCommand.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = AccountingOwnerId;
                                 UpdateAccCommand.ExecuteNonQuery();
 
+                                if (Eledger == 1)
+                                {
+                                    ProcessCommand.Parameters.Clear();
+                                    ProcessCommand.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = AccountingOwnerId;
+                                    ProcessCommand.ExecuteNonQuery();
+
+                                    ProcessCommandInt.Parameters.Clear();
+                                    ProcessCommandInt.Parameters.Add("RecId", SqlDbType.Int).Value = AccountingOwnerId;
+                                    ProcessCommandInt.ExecuteNonQuery();
+                                }
                             }
                             else
                             {
