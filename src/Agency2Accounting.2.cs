@@ -488,7 +488,6 @@ namespace JallaVo
                 cmd4.Parameters.Clear();
                 cmd4.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(localat);
                 cmd4.Parameters.Add("DocumentDate", SqlDbType.DateTime).Value = OwDocumentDate;
-                GenericDataAccess3.ExecuteNonQuery(cmd4);
 
 
                 int TransferDocAtm = 0;
@@ -554,6 +553,7 @@ namespace JallaVo
                             TransRow.CheckoutDate, "A", "", OwDocumentTypeCode, OwDocumentType, OwPayType, OwDocumentDate);
                 }
 
+                GenericDataAccess3.ExecuteNonQuery(cmd4);
                 cmd3.Transaction = trans;
                 cmd3.ExecuteNonQuery();
 

@@ -429,6 +429,7 @@ namespace JallaVo
             omess = new System.Collections.Generic.List<ResultMessage>();
             P_AgencyConnStr = AgencyConnStr;
             P_ConnStr = GetConnStringAcc();
+            if (omess.Count() > 0) return omess;
             P_InvoiceDate = InvoiceDate;
             P_InvoiceNo = InvoiceNo;
             P_Operator = Operator;
@@ -519,6 +520,7 @@ namespace JallaVo
             omess = new System.Collections.Generic.List<ResultMessage>();
             P_AgencyConnStr = AgencyConnStr;
             P_ConnStr = GetConnStringAcc();
+            if (omess.Count() > 0) return omess;
             P_InvoiceDate = InvoiceDate;
             P_InvoiceNo = InvoiceNo;
             P_Operator = Operator;

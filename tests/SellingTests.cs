@@ -30,7 +30,7 @@ namespace JallaVo.Tests
             var result = SellingInt();
 
             Assert.Equal(0, result.Single().resType);
-            Assert.Equal(1, Acc("select count(*) from AccountingOwner where Voucher = 500 and Code3 = 'RenlatorAgencySale' and DocumentNo = 'S-2001'"));
+            Assert.Equal(1, Acc("select count(*) from AccountingOwner where Voucher = 500 and Code3 = 'RenlatorAgencySale' and DocumentNo = 'S-2001' and Total = 14000"));
             Assert.Equal(1, Acc("select count(*) from CurrentOwner where AccountingCode = '120.01.001' and Total = 14000 and DocumentNo = 'S-2001'"));
             Assert.Equal(14000, Acc("select Debit from AccountingTrans where AccountingCode = '120.01.001' and ActionType = 2"));
             Assert.Equal(12727, Acc("select sum(Credit) from AccountingTrans where AccountingCode = '600.01.001' and ActionType = 0"));
@@ -118,6 +118,17 @@ namespace JallaVo.Tests
             Assert.Equal("7 Tanım Kontrol", result.Single().resType + " " + result.Single().resDescription);
             Assert.Contains("TUI", result.Single().message);
             Assert.Equal(0, Acc("select count(*) from AccountingOwner"));
+        }
+
+        [Fact]
+        public void SellingJobs_NeedEveryRegistrySetting()
+        {
+            Db.Registry("User", "");
+
+            ResultMessage sale = SellingInt().Single(), back = SellingBack().Single();
+
+            Assert.Equal("6 Registry Kontrol", sale.resType + " " + sale.resDescription);
+            Assert.Equal("6 Registry Kontrol", back.resType + " " + back.resDescription);
         }
 
         [Fact]
