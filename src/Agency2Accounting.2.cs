@@ -635,7 +635,7 @@ namespace JallaVo
                      mess.ficheNo = accint2.ToString();
                      mess.resType = 0;
                      mess.resDescription = "İşlem Tamamlandı";
-                     mess.message = "Geri Alma İşlemi Tamamlandı ";
+                     mess.message = "Integration Tamamlandı ";
                      omess.Add(mess);
                  }
              }

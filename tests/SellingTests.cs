@@ -71,7 +71,7 @@ namespace JallaVo.Tests
         {
             var result = SellingInt("T-3001", true);
 
-            Assert.Equal(0, result.Single().resType);
+            Assert.Equal("0 500 Integration Tamamlandı", result.Select(m => m.resType + " " + m.ficheNo + " " + m.message.Trim()).Single());
             Assert.Equal(1750, Acc("select Debit from AccountingTrans where AccountingCode = '120.01.001'"));
             Assert.Equal(1458, Acc("select Credit from AccountingTrans where AccountingCode = '600.02.001'"));
             Assert.Equal(292, Acc("select Credit from AccountingTrans where AccountingCode = '391.20'"));
