@@ -28,6 +28,7 @@ namespace JallaVo.Tests
             Assert.Equal(1, Acc("select count(*) from AccountingOwner where Voucher = 100 and DocumentNo = 'H-1001'"));
             Assert.Equal(1, Acc("select count(*) from CurrentOwner where AccountingCode = '320.01.001' and Total = 10500"));
             Assert.Equal(3, Acc("select count(*) from AccountingTrans where AccountingCode in ('320.01.001', '740.01.001', '191.10')"));
+            Assert.Equal("H-1001 Konaklama Faturası", Db.Text(Db.Accounting, "select Remark1 from AccountingTrans where AccountingCode = '320.01.001'"));
             Assert.Equal(10500, Acc("select sum(Debit) from AccountingTrans"));
             Assert.Equal(10500, Acc("select sum(Credit) from AccountingTrans"));
             Assert.Equal(101, Acc("select BuyStartFicheNo from SAIParameters"));

@@ -29,8 +29,8 @@ static class Program
 
 class TdsSession
 {
-    // SQL_Latin1_General_CP1_CI_AS: VarChar parameters come in code page 1252.
-    public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+    // Turkish_CI_AS (LCID 0x041F): VarChar parameters come in code page 1254.
+    public static readonly byte[] Collation = { 0x1F, 0x04, 0xD0, 0x00, 0x00 };
     readonly TcpClient client;
     readonly NetworkStream stream;
     NpgsqlConnection pg;
@@ -342,7 +342,7 @@ class TokenReader
                         if (n == 0xFFFF) return null;
                         bytes = Take(n);
                     }
-                    return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(1252).GetString(bytes);
+                    return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(1254).GetString(bytes);
                 }
             case 0x23: case 0x63:
                 {
@@ -350,7 +350,7 @@ class TokenReader
                     int n = BitConverter.ToInt32(d, at); at += 4;
                     if (n == -1) return null;
                     var bytes = Take(n);
-                    return type == 0x63 ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(1252).GetString(bytes);
+                    return type == 0x63 ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(1254).GetString(bytes);
                 }
             default:
                 throw new InvalidDataException("TDS parameter type " + type);
