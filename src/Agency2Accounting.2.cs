@@ -287,12 +287,7 @@ namespace JallaVo
                     decimal Vat = Math.Round(Amount - Amount / (Convert.ToDecimal(VatRatio) / 100 + 1), 2);
                     decimal VatCurr = Math.Round(AmountCurr - AmountCurr / (Convert.ToDecimal(VatRatio) / 100 + 1), 2);
 
-                    string Filter = ((int)V_DataRow_Paramaters["UseIncExpHotel"] == 0 ? "SejourOperatorCode ='" + Operator + "'" : "SejourHotelCode ='" + Convert.ToString(row["Hotel"]).Replace("'", "''") + "'") + " And Curr='" + (string)row["CurencyCode"] + "'";
-                    if ((int)V_DataRow_Paramaters["UseRegion"] == 1)
-                    {
-                        Filter += " And RegionCode='" + Convert.ToString(row["Region"]) + "'";
-                    }
-                    DataRow[] DrsSIIncExpCodes = DataSetAcc.Tables["SIIncExpCodes"].Select(Filter);
+                    DataRow[] DrsSIIncExpCodes = DataSetAcc.Tables["SIIncExpCodes"].Select(Get_SIIncExpFilter(Operator, Convert.ToString(row["Hotel"]), (string)row["CurencyCode"], Convert.ToString(row["Region"])));
                     string AccColumn = IsReturn ? (Type == 2 ? "IncTransReturnAccCode" : "IncReturnAcCode") : (Type == 3 ? "IncExtAcCode" : Type == 2 ? "IncTransAccCode" : "IncAccCode");
                     string AccCode = DrsSIIncExpCodes.Length == 0 ? "" : Convert.ToString(DrsSIIncExpCodes[0][AccColumn]);
                     if (AccCode.Trim().Length == 0)
@@ -361,6 +356,16 @@ namespace JallaVo
                 TransRow.Debit = Math.Abs(Amount);
                 TransRow.CurrDebit = Math.Abs(AmountCurr);
             }
+        }
+
+        private static string Get_SIIncExpFilter(string Operator, string Hotel, string Currency, string Region)
+        {
+            string Filter = ((int)V_DataRow_Paramaters["UseIncExpHotel"] == 0 ? "SejourOperatorCode ='" + Operator + "'" : "SejourHotelCode ='" + Hotel.Replace("'", "''") + "'") + " And Curr='" + Currency + "'";
+            if ((int)V_DataRow_Paramaters["UseRegion"] == 1)
+            {
+                Filter += " And RegionCode='" + Region + "'";
+            }
+            return Filter;
         }
 
         private static void do_AddTanimKontrol(string Message)

@@ -1380,6 +1380,55 @@ namespace JallaVo
                 }
             }
 
+            if ((int)V_DataRow_Paramaters["BuyToSaleTransfer"] == 1 && V_DataTable_NotTransfered.Rows.Count > 0 && Convert.ToDouble(V_DataTable_NotTransfered.Compute("Sum(LocalAmount)", "")) > 0)
+            {
+                if ((int)V_DataRow_Paramaters["TransferDocBType"] == 0)
+                {
+                    V_TransferType_Selling = "BuyingToSale Invoice";
+                }
+                else
+                {
+                    V_TransferType_Selling = "BuyingToSale Fiche";
+                }
+                string[] ExpColumns = { "ExpAccCode", "ExpTransAccCode", "ExpExtAcCode", "ExpReturnAcCode", "TransReturnAccCode" };
+                string[] IncColumns = { "IncAccCode", "IncTransAccCode", "IncExtAcCode", "IncReturnAcCode", "IncTransReturnAccCode" };
+                foreach (DataRow drBuy in AccFiche.Select("TransferType='" + V_TransferType_Buying + "' And RowId < 4"))
+                {
+                    Operator = (string)drBuy["Operator"];
+                    Currency = (string)drBuy["Currency"];
+                    AccCode = "";
+                    if ((int)drBuy["OrderNo"] == 2)
+                    {
+                        DataRow[] OperatorRows = DataSetAcc.Tables["SIOperatorCodes"].Select("SejourOperatorCode ='" + Operator + "' And Curr='" + Currency + "'");
+                        AccCode = OperatorRows.Length == 0 ? "" : Convert.ToString(OperatorRows[0]["AccountingCode"]);
+                    }
+                    else if ((int)drBuy["OrderNo"] == 0)
+                    {
+                        for (int i = 0; i < ExpColumns.Length && AccCode == ""; i++)
+                        {
+                            DrsSIIncExpCodes = DataSetAcc.Tables["SIIncExpCodes"].Select(Get_SIIncExpFilter(Operator, (string)drBuy["Hotel"], Currency, (string)drBuy["Region"]) + " And " + ExpColumns[i] + "='" + drBuy["AccCode"] + "'");
+                            AccCode = DrsSIIncExpCodes.Length == 0 ? "" : Convert.ToString(DrsSIIncExpCodes[0][IncColumns[i]]);
+                        }
+                    }
+                    else
+                    {
+                        AccCode = V_DataTable_VatRatioParam.Select(" Vat = " + drBuy["VatRatio"])[0][(int)drBuy["Return"] == 0 ? "Selling" : "SellingReturn"].ToString();
+                    }
+                    if (AccCode.Trim().Length == 0)
+                    {
+                        do_AddTanimKontrol(((int)drBuy["OrderNo"] == 2 ? "Cari Hesap Kodu Bulunamadı..." : "Gelir Gider  Hesap Kodu Bulunamadı...") + Operator + " Dvz Cinsi :" + Currency);
+                        return ErrLog;
+                    }
+                    DataRow drSale = AccFiche.Rows.Add(drBuy.ItemArray);
+                    drSale["TransferType"] = V_TransferType_Selling;
+                    drSale["AccCode"] = AccCode;
+                    drSale["Debit"] = drBuy["Credit"];
+                    drSale["Credit"] = drBuy["Debit"];
+                    drSale["DebitCurr"] = drBuy["CreditCurr"];
+                    drSale["CreditCurr"] = drBuy["DebitCurr"];
+                }
+            }
+
             if ((int)V_DataRow_Paramaters["IncExpLocCurrUse"] == 1)
             {
                 foreach (DataRow dRow in AccFiche.Rows)

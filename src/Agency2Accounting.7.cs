@@ -489,9 +489,10 @@ namespace JallaVo
 						getidCommandSale.Transaction = mytrans;
 						SeleFicheId = Convert.ToInt32(getidCommandSale.ExecuteScalar());
 
-						CurrLocal = (decimal)AccFiche.Compute("Sum(Debit)", "TransferType='" + V_TransferType_Selling + "' And InvoiceNo = '" + result.InvoiceNo + "' And Hotel = '" + result.Hotel.Replace("'", "''") + "' And FicheDate = '" + result.InvoiceDate.ToString() + "'");
-						DataRow[] resLinesSelling = AccFiche.Select("TransferType='" + V_TransferType_Selling + "' And InvoiceNo = '" + result.InvoiceNo + "' And Hotel = '" + result.Hotel.Replace("'", "''") + "' And FicheDate = '" + result.InvoiceDate.ToString() + "'");
-						DataRow[] newrowsSelling = AccFiche.Select("OrderNo = 1 And InvoiceNo = '" + result.InvoiceNo + "' And Hotel = '" + result.Hotel.Replace("'", "''") + "' And FicheDate = '" + result.InvoiceDate.ToString() + "'");
+						string SelHotel = P_TransferCost == 1 ? "" : " And Hotel = '" + result.Hotel.Replace("'", "''") + "'";
+						CurrLocal = (decimal)AccFiche.Compute("Sum(Debit)", "TransferType='" + V_TransferType_Selling + "' And InvoiceNo = '" + result.InvoiceNo + "'" + SelHotel + " And FicheDate = '" + result.InvoiceDate.ToString() + "'");
+						DataRow[] resLinesSelling = AccFiche.Select("TransferType='" + V_TransferType_Selling + "' And InvoiceNo = '" + result.InvoiceNo + "'" + SelHotel + " And FicheDate = '" + result.InvoiceDate.ToString() + "'");
+						DataRow[] newrowsSelling = AccFiche.Select("OrderNo = 1 And InvoiceNo = '" + result.InvoiceNo + "'" + SelHotel + " And FicheDate = '" + result.InvoiceDate.ToString() + "'");
 
 						if ((int)V_DataRow_Paramaters["DestinationUse"] == 1)
 						{
@@ -644,7 +645,7 @@ namespace JallaVo
 																		, (decimal)resLinesSelling[iEg]["Credit"], (string)resLinesSelling[iEg]["Currency"], (decimal)resLinesSelling[iEg]["Rate"]
 																		, (decimal)resLinesSelling[iEg]["DebitCurr"], (decimal)resLinesSelling[iEg]["CreditCurr"], (string)resLinesSelling[iEg]["InvoiceNo"]
 																		, EformType, Code1Value, Code2Value, Region, Code4Value, Code5Value, Code6Value, Code7Value
-																		, "", (string)resLinesBuying[iEg]["Code9"], "RenlatorAgency", 0, (decimal)(int)resLinesBuying[iEg]["Code12"], 0, (int)resLinesSelling[iEg]["CostCenter"], 0
+																		, "", (string)resLinesSelling[iEg]["Code9"], "RenlatorAgency", 0, (decimal)(int)resLinesSelling[iEg]["Code12"], 0, (int)resLinesSelling[iEg]["CostCenter"], 0
 																		, (string)resLinesSelling[iEg]["Company"], C3AssetBlockDate, "", (string)resLinesSelling[iEg]["AccCode"]
 																		, (string)V_DataRow_Paramaters["AuthSCode"], LocalDecRate, CRate, (int)resLinesSelling[iEg]["VatRatio"]
 																		, 0, 0, CurrRate, CurrencyRatio, CVatLocal, CVatCurr

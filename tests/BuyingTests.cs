@@ -117,6 +117,25 @@ namespace JallaVo.Tests
         }
 
         [Fact]
+        public void BuyingInt_BuyToSaleTransferWritesTheSaleFicheAndBuyingBackRemovesIt()
+        {
+            Db.Exec(Db.Accounting, "update SAIParameters set BuyToSaleTransfer = 1");
+
+            var result = BuyingInt();
+
+            Assert.Equal(0, result.Single().resType);
+            int sale = Acc("select s.RecId from AccountingOwner s join AccountingOwner p on p.RecId = s.SourceId where s.Voucher = 500 and p.Voucher = 100");
+            Assert.Equal(1, Acc("select count(*) from CurrentOwner where AccountingCode = '120.01.001' and Total = 10500 and AccountingOwnerId = " + sale));
+            Assert.Equal(9545, Acc("select Credit from AccountingTrans where AccountingCode = '600.01.001' and AccOwnerId = " + sale));
+            Assert.Equal(0, Acc("select sum(Debit) - sum(Credit) from AccountingTrans where AccOwnerId = " + sale));
+            Assert.Equal(501, Acc("select SaleStartFicheNo from SAIParameters"));
+
+            Agency2Accounting.BuyingBack(Db.Agency, Db.InvoiceDate, "H-1001", "HTL01");
+
+            Assert.Equal(0, Acc("select count(*) from AccountingOwner") + Acc("select count(*) from AccountingTrans") + Acc("select count(*) from CurrentOwner"));
+        }
+
+        [Fact]
         public void BuyingInt_RefusesALockedPeriod()
         {
             Db.Exec(Db.Accounting, "insert into PeriodLock values ('01', '2026-12-01', '2026-12-31')");
