@@ -438,6 +438,8 @@ namespace JallaVo
                 mess.resDescription = "İşlem Kontrolü";
                 mess.message = "Muhasebe Dönemi Kilitli...";
                 omess.Add(mess);
+                cnn.Close();
+                cnn2.Close();
                 return;
             }
             foreach (var LinqRow in linq )
@@ -575,6 +577,8 @@ namespace JallaVo
             
                 trans.Rollback();
                 V_Error = true;
+                cnn.Close();
+                cnn2.Close();
                 return;
     }
 

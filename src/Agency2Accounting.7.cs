@@ -121,6 +121,8 @@ namespace JallaVo
 					resm.resDescription = "İşlem Kontrolü";
 					resm.message = "Bu Evrak Aktarılmış ";
 					omess.Add(resm);
+					newconn.Close();
+					SejConn.Close();
 					return;
 				}
 			}
@@ -134,6 +136,8 @@ namespace JallaVo
 				resmLook.resDescription = "İşlem Kontrolü";
 				resmLook.message = "Muhasebe Dönemi Kilitli...";
 				omess.Add(resmLook);
+				newconn.Close();
+				SejConn.Close();
 				return;
 			}
 			foreach (var result in InvoiceControl)
@@ -761,6 +765,8 @@ namespace JallaVo
 					resm.resDescription = "Aktarım Hatası";
 					resm.message = "Aktarım İşleminde Bir Hatayla Karşılaşıldı " + er.Message;
 					omess.Add(resm);
+					newconn.Close();
+					SejConn.Close();
 					return;
 				}
 				//Updating Sejour Table

@@ -145,6 +145,7 @@ namespace JallaVo.Tests
             Assert.Equal("Muhasebe Dönemi Kilitli...", result.Single().message);
             Assert.Equal(0, Acc("select count(*) from AccountingOwner"));
             Assert.Equal(0, Agn("select count(*) from InvoiceMatch where AccInt = 1"));
+            Assert.Equal(0, Db.Sessions());
         }
 
         [Fact]
@@ -167,6 +168,7 @@ namespace JallaVo.Tests
 
             Assert.Equal("Bu Evrak Aktarılmış", result.Single().message.Trim());
             Assert.Equal(0, Acc("select count(*) from AccountingOwner"));
+            Assert.Equal(0, Db.Sessions());
         }
 
         [Fact]

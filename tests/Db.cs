@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -52,6 +53,18 @@ namespace JallaVo.Tests
             {
                 conn.Open();
                 new SqlCommand(sql, conn).ExecuteNonQuery();
+            }
+        }
+
+        // PostgreSQL's sessions on both databases, besides the one that counts them, once the pools are cleared.
+        public static int Sessions()
+        {
+            SqlConnection.ClearAllPools();
+            for (int i = 0; ; i++)
+            {
+                int sessions = Int(Accounting, "select count(*) - 1 from pg_stat_activity where datname in ('sejour', 'renlator')");
+                if (sessions == 0 || i == 25) return sessions;
+                Thread.Sleep(200);
             }
         }
 
