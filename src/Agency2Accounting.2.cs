@@ -221,8 +221,8 @@ namespace JallaVo
             }
             catch (Exception ex)
             {
-                trans.Rollback();
-                trans2.Rollback();
+                if (trans.Connection != null) trans.Rollback();
+                if (trans2.Connection != null) trans2.Rollback();
 
                  ResultMessage mess = new ResultMessage();
                  mess.ficheNo = "0";

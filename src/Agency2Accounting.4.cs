@@ -321,8 +321,8 @@ namespace JallaVo
                 mess.resDescription = "Geri Alma Hatası";
                 mess.message = "Geri Alma İşleminde Bir Hatayla Karşılaşıldı " + Ex.Message;
                 omess.Add(mess);
-                AccTransaction.Rollback();
-                AgnTransaction.Rollback();
+                if (AccTransaction.Connection != null) AccTransaction.Rollback();
+                if (AgnTransaction.Connection != null) AgnTransaction.Rollback();
 
                 V_Error = true;
             }

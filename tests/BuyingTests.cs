@@ -190,6 +190,18 @@ namespace JallaVo.Tests
         }
 
         [Fact]
+        public void BuyingBack_ReportsTheAgencyCommitFailure()
+        {
+            BuyingInt();
+            Db.RefuseAgencyCommit();
+
+            var result = Agency2Accounting.BuyingBack(Db.Agency, Db.InvoiceDate, "H-1001", "HTL01");
+
+            Assert.Equal("3 Geri Alma Hatası", result.Select(m => m.resType + " " + m.resDescription).Single());
+            Assert.Equal(2, Agn("select count(*) from InvoiceMatch where AccInt = 1"));
+        }
+
+        [Fact]
         public void BuyingBack_LeavesARecordUnderEInvoiceLock()
         {
             BuyingInt();

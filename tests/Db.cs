@@ -68,6 +68,13 @@ namespace JallaVo.Tests
             }
         }
 
+        // A deferred trigger makes the agency database refuse to commit an update of InvoiceMatch.
+        public static void RefuseAgencyCommit()
+        {
+            Exec(Agency, "CREATE OR REPLACE FUNCTION Refuse() RETURNS trigger LANGUAGE plpgsql AS 'BEGIN RAISE EXCEPTION ''commit refused''; END';" +
+                " CREATE CONSTRAINT TRIGGER Refuse AFTER UPDATE ON InvoiceMatch DEFERRABLE INITIALLY DEFERRED FOR EACH ROW EXECUTE FUNCTION Refuse()");
+        }
+
         public static int Int(string connStr, string sql)
         {
             using (var conn = new SqlConnection(connStr))

@@ -67,6 +67,18 @@ namespace JallaVo.Tests
         }
 
         [Fact]
+        public void SellingBack_ReportsTheAgencyCommitFailure()
+        {
+            SellingInt();
+            Db.RefuseAgencyCommit();
+
+            var result = SellingBack();
+
+            Assert.Equal("3 Geri Alma Hatası", result.Select(m => m.resType + " " + m.resDescription).Single());
+            Assert.Equal(2, Agn("select count(*) from InvoiceMatch where AccInt = 1"));
+        }
+
+        [Fact]
         public void SellingInt_OnlyTransferTakesTheTransferSaleAndSellingBackReturnsIt()
         {
             var result = SellingInt("T-3001", true);
