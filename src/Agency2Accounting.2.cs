@@ -563,8 +563,6 @@ namespace JallaVo
                 GenericDataAccess3.ExecuteNonQuery(cmd4);
                 cmd3.Transaction = trans;
                 cmd3.ExecuteNonQuery();
-
-                trans.Commit();
             }
             catch (Exception ex)
             {
@@ -606,10 +604,12 @@ namespace JallaVo
                 cmd.ExecuteNonQuery();
 
                 trans2.Commit();
+                trans.Commit();
             }
             catch (Exception ex)
             {
-                trans2.Rollback();
+                if (trans2.Connection != null) trans2.Rollback();
+                if (trans.Connection != null) trans.Rollback();
                 V_Error = true;
                 ResultMessage mess = new ResultMessage();
                 mess.ficheNo = "0";

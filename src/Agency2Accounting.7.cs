@@ -752,7 +752,6 @@ namespace JallaVo
 						cmd2.Parameters.Add("DocumentNo", SqlDbType.VarChar).Value = docNo;
 						GenericDataAccess3.ExecuteNonQuery(cmd2);
 					}
-					mytrans.Commit();
 				}
 				catch (Exception er)
 				{
@@ -817,10 +816,12 @@ namespace JallaVo
 					}
 					sejcommand.ExecuteNonQuery();
 					mytrans2.Commit();
+					mytrans.Commit();
 				}
 				catch (Exception er)
 				{
-					mytrans2.Rollback();
+					if (mytrans2.Connection != null) mytrans2.Rollback();
+					if (mytrans.Connection != null) mytrans.Rollback();
 					V_Error = true;
 					ResultMessage resm = new ResultMessage();
 					resm.ficheNo = "0";
