@@ -1048,7 +1048,7 @@ namespace JallaVo
                             }
 
 
-                            if ((int)drAcc["EbType"] == 2 && perEB > 0 && (int)drAcc["OrderNo"] == 2 || (Convert.ToString(drAcc["AksEarly"]) == "N" && (int)drAcc["EbType"] == 3))
+                            if ((int)drAcc["EbType"] == 2 && (int)drAcc["OrderNo"] == 2 || (Convert.ToString(drAcc["AksEarly"]) == "N" && (int)drAcc["EbType"] == 3))
                             {
                                 CVBT = 0;
                                 AccCode = "";

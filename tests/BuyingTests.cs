@@ -117,6 +117,20 @@ namespace JallaVo.Tests
         }
 
         [Fact]
+        public void BuyingInt_AnAdvanceHotelWritesTheAdvanceVirement()
+        {
+            Db.Exec(Db.Accounting, "update SIHotelCodes set EBSejour = 2;" +
+                " insert into AccountingOwner (FicheDate, Voucher, DocumentNo) values ('2026-11-15', 7, 'AVANS');" +
+                " insert into AccountingTrans (AccOwnerId, AccountingCode, Debit, Credit, CurrDebit, CurrCredit) values (1, '159.02.001', 35000, 0, 1000, 0)");
+
+            var result = BuyingInt();
+
+            Assert.Equal(0, result.Single().resType);
+            Assert.Equal(3150, Acc("select Credit from AccountingTrans where AccountingCode = '159.02.001' and Code10 = 'RenlatorAgency'"));
+            Assert.Equal(3150, Acc("select sum(Debit) from AccountingTrans where AccountingCode = '320.01.001'"));
+        }
+
+        [Fact]
         public void BuyingInt_BuyToSaleTransferWritesTheSaleFicheAndBuyingBackRemovesIt()
         {
             Db.Exec(Db.Accounting, "update SAIParameters set BuyToSaleTransfer = 1");
