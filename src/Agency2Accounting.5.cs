@@ -1034,7 +1034,7 @@ namespace JallaVo
                                     }
 
                                     RowId = 1;
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Myear, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, EBSejourAmount, EBSejourLocalAmount, EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 5, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Myear, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, (decimal)drAcc["AmountEb"], (decimal)drAcc["LocalAmountEb"], EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 5, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                                 }
                                 else
                                 {
@@ -1265,7 +1265,7 @@ namespace JallaVo
                                 }
                                 if (CreditCurr > 0 || DebitCurr > 0)
                                 {
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Myear, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 6, Grup, "", "N", Region, 0, 0, RowId, AdvPercision);
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Myear, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 6, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                                     CVBT = 0;
                                     AccCode = "";
                                     AccName = "";
@@ -1344,7 +1344,7 @@ namespace JallaVo
 
                                     RowId = 1;
                                     OrderNo = 0;
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, 3, Myear, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, EBSejourAmount, EBSejourLocalAmount, EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 7, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, 3, Myear, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, (decimal)drAcc["AmountEb"], (decimal)drAcc["LocalAmountEb"], EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 7, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                                 }
                                 else
                                 {
