@@ -301,7 +301,7 @@ namespace JallaVo
 
                     }
 
-                    if (AccCode != null || AccCode != "")
+                    if (AccCode != null && AccCode != "")
                     {
                         AccName = GetAccName(AccCode, cmdAccTemp);
                     }
@@ -556,7 +556,7 @@ namespace JallaVo
 
                         }
                     }
-                    if (AccCode != null || AccCode != "")
+                    if (AccCode != null && AccCode != "")
                     {
                         AccName = GetAccName(AccCode, cmdAccTemp);
                     }
@@ -666,7 +666,7 @@ namespace JallaVo
                         {
                             RemAccCode = V_DataTable_VatRatioParam.Select(" Vat = " + VatRatio.ToString())[0]["BuyingReturn"].ToString();
                         }
-                        if (RemAccCode != null || RemAccCode != "")
+                        if (RemAccCode != null && RemAccCode != "")
                         {
                             AccName = GetAccName(RemAccCode, cmdAccTemp);
                         }
@@ -763,7 +763,7 @@ namespace JallaVo
                                 if (drHotel.Length > 0)
                                 {
                                     AccCode = Convert.IsDBNull(drHotel[0]["EBAcCode"]) ? "" : (string)drHotel[0]["EBAcCode"];
-                                    if (AccCode != null || AccCode != "")
+                                    if (AccCode != null && AccCode != "")
                                     {
                                         AccName = GetAccName(AccCode, cmdAccTemp);
                                     }
@@ -970,7 +970,7 @@ namespace JallaVo
                                     if (drHotel.Length > 0)
                                     {
                                         AccCode = Convert.IsDBNull(drHotel[0]["AccountingCode"]) ? "" : (string)drHotel[0]["AccountingCode"];
-                                        if (AccCode != null || AccCode != "")
+                                        if (AccCode != null && AccCode != "")
                                         {
                                             AccName = GetAccName(AccCode, cmdAccTemp);
                                         }
@@ -1062,7 +1062,7 @@ namespace JallaVo
                                 {
                                     AccCode = Convert.IsDBNull(drHotel[0]["AdvanceAcCode"]) ? "" : (string)drHotel[0]["AdvanceAcCode"];
 
-                                    if (AccCode != null || AccCode != "")
+                                    if (AccCode != null && AccCode != "")
                                     {
                                         AccName = GetAccName(AccCode, cmdAccTemp);
                                     }
@@ -1274,7 +1274,7 @@ namespace JallaVo
                                     if (drHotel.Length > 0)
                                     {
                                         AccCode = Convert.IsDBNull(drHotel[0]["AccountingCode"]) ? "" : (string)drHotel[0]["AccountingCode"];
-                                        if (AccCode != null || AccCode != "")
+                                        if (AccCode != null && AccCode != "")
                                         {
                                             AccName = GetAccName(AccCode, cmdAccTemp);
                                         }
