@@ -33,7 +33,7 @@ namespace JallaVo
             " Values " +
             " (@FicheDate, @Type, @Voucher, @Company, @Code1, @Code2, @Code3, @Remark, @Deleted, @Total, @RecordDate, @RecordUser " +
            " ,@DeleteDate, @DeleteUser, @SecCode, @ControlUser, @TopicNo, @ChangeUser, @ChangeDate,@SourceId,@DocumentNo) " +
-            " SELECT IDENT_CURRENT('AccountingOwner')";
+            " SELECT SCOPE_IDENTITY()";
 
             SqlCommand oCommand = Pr_SqlConnection.CreateCommand();
             oCommand.Connection = Pr_SqlConnection;
@@ -95,7 +95,7 @@ namespace JallaVo
 ",@DeleteUser,@AccountingCode,@SecCode,@Ammount,@UnitPrice,@VatRatio,@DiscountRatio,@DiscountSum,@CurrUnitPrice " +
 ",@VatInc,@VatSum,@VatCurrSum,@DiscountCurrSum,@ActionType,@CurrentOwnerId,@FormType,@CheckId,@ContraryAccCode " +
 ",@CheckPosition,@DueDate,@VatChanged,@EntryQuantity,@ExitingQuantity,@Series,@CheckinDate,@CheckoutDate,0,0,@Unit,@AccCost,@PayType,@Document,@DocumentTypeCode,@DocumentDate)  " +
-" SELECT IDENT_CURRENT('AccountingTrans')";
+" SELECT SCOPE_IDENTITY()";
 
             SqlCommand oCommand = Pr_SqlConnection.CreateCommand();
             oCommand.Connection = Pr_SqlConnection;
@@ -186,7 +186,7 @@ namespace JallaVo
                             " (@OwnerDate,@DocumentType,@DocumentNo,@AccountingCode,@Code1,@Code2,@Code3,@Remark,@Deleted,@Total" +
                              ",@RecordDate,@RecordUser, @DeleteUser,@SecCode,@Company,@AccountingOwnerId,@ControlUser,@ChangeDate,@ChangeUser" +
                              ",@Series,@Grouped,@DeleteRemark,@TaxType, @VatCutRatio,@TotalCurr,@Curr,@EInvoice,@ProfileId,@Uuid,@DocumentTypeCode,@DocumentDate,'0') " +
-                            " SELECT IDENT_CURRENT('CurrentOwner')";
+                            " SELECT SCOPE_IDENTITY()";
 
             oCommand.CommandText = cmdText;
             oCommand.Parameters.Clear();

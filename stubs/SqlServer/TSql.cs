@@ -32,7 +32,7 @@ static class TSql
             sql = Regex.Replace(sql, @"\bdatetime\b", "timestamp", I);
             sql = Regex.Replace(sql, @"\btinyint\b", "smallint", I);
         }
-        sql = Regex.Replace(sql, @"\s*select\s+ident_current\s*\(\s*'\w+'\s*\)\s*$", " RETURNING RecId", I);
+        sql = Regex.Replace(sql, @"\s*select\s+scope_identity\s*\(\s*\)\s*$", " RETURNING RecId", I);
         sql = RewriteTop(sql);
         sql = RewriteUpdateFrom(sql);
         return RewriteParameters(sql, names);
