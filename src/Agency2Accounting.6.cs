@@ -151,12 +151,12 @@ namespace JallaVo
             oCommand.Parameters.Add("CheckId", SqlDbType.Int).Value = CheckId;
             oCommand.Parameters.Add("ContraryAccCode", SqlDbType.VarChar).Value = ContraryAccCode;
             oCommand.Parameters.Add("CheckPosition", SqlDbType.Int).Value = CheckPosition;
-            oCommand.Parameters.Add("DueDate", SqlDbType.DateTime).Value = DueDate;
+            oCommand.Parameters.Add("DueDate", SqlDbType.DateTime).Value = (object)DueDate ?? System.DBNull.Value;
             oCommand.Parameters.Add("VatChanged", SqlDbType.Int).Value = VatChanged;
             oCommand.Parameters.Add("EntryQuantity", SqlDbType.Decimal).Value = EntryQuantity;
             oCommand.Parameters.Add("ExitingQuantity", SqlDbType.Decimal).Value = ExitingQuantity;
-            oCommand.Parameters.Add("CheckinDate", SqlDbType.DateTime).Value = CheckinDate;
-            oCommand.Parameters.Add("CheckoutDate", SqlDbType.DateTime).Value = CheckoutDate;
+            oCommand.Parameters.Add("CheckinDate", SqlDbType.DateTime).Value = (object)CheckinDate ?? System.DBNull.Value;
+            oCommand.Parameters.Add("CheckoutDate", SqlDbType.DateTime).Value = (object)CheckoutDate ?? System.DBNull.Value;
             oCommand.Parameters.Add("Series", SqlDbType.VarChar).Value = Series;
 
             oCommand.Parameters.Add("AccCost", SqlDbType.VarChar).Value = AccCost;
