@@ -145,6 +145,7 @@ namespace JallaVo
 				//Take Transfer Info
 				string newInvoiceNo = result.InvoiceNo;
 				int EformType = 0;
+				OwnerMasterTransId = 0;
 				mytrans = newconn.BeginTransaction(IsolationLevel.ReadCommitted);
 				try
 				{
