@@ -393,7 +393,7 @@ namespace JallaVo
 							{
 								Code6Value = "";
 							}
-							if (V_DataRow_Paramaters["SToSFrom1"] != "" && V_DataRow_Paramaters["SToSFrom1"] != "SToSTo1")
+							if (Convert.ToString(V_DataRow_Paramaters["SToSFrom1"]) != "" && Convert.ToString(V_DataRow_Paramaters["SToSFrom1"]) != Convert.ToString(V_DataRow_Paramaters["SToSTo1"]))
 							{
 								switch ((string)V_DataRow_Paramaters["SToSTo1"])
 								{
@@ -420,7 +420,7 @@ namespace JallaVo
 										break;
 								}
 							}
-							if (V_DataRow_Paramaters["SToSFrom2"] != "" && V_DataRow_Paramaters["SToSFrom1"] != "SToSTo2")
+							if (Convert.ToString(V_DataRow_Paramaters["SToSFrom2"]) != "" && Convert.ToString(V_DataRow_Paramaters["SToSFrom2"]) != Convert.ToString(V_DataRow_Paramaters["SToSTo2"]))
 							{
 								switch ((string)V_DataRow_Paramaters["SToSTo2"])
 								{
@@ -592,7 +592,7 @@ namespace JallaVo
 								Region = Convert.ToString(resLinesSelling[iEg]["Code3"]);
 							}
 							//Defining Code's
-							if (V_DataRow_Paramaters["SToSFrom1"] != "" && V_DataRow_Paramaters["SToSFrom1"] != "SToSTo1")
+							if (Convert.ToString(V_DataRow_Paramaters["SToSFrom1"]) != "" && Convert.ToString(V_DataRow_Paramaters["SToSFrom1"]) != Convert.ToString(V_DataRow_Paramaters["SToSTo1"]))
 							{
 								switch ((string)V_DataRow_Paramaters["SToSTo1"])
 								{
@@ -619,7 +619,7 @@ namespace JallaVo
 										break;
 								}
 							}
-							if (V_DataRow_Paramaters["SToSFrom2"] != "" && V_DataRow_Paramaters["SToSFrom1"] != "SToSTo2")
+							if (Convert.ToString(V_DataRow_Paramaters["SToSFrom2"]) != "" && Convert.ToString(V_DataRow_Paramaters["SToSFrom2"]) != Convert.ToString(V_DataRow_Paramaters["SToSTo2"]))
 							{
 								switch ((string)V_DataRow_Paramaters["SToSTo2"])
 								{
