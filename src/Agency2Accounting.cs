@@ -204,12 +204,13 @@ namespace JallaVo
                 }
             }
 
-            String ServerName = Registry.CurrentUser.OpenSubKey("Software\\DraviZa\\AgencyOnlineInt").GetValue("Server").ToString().Trim();
-            String DBName = Registry.CurrentUser.OpenSubKey("Software\\DraviZa\\AgencyOnlineInt").GetValue("Database").ToString().Trim();
-            String User = Registry.CurrentUser.OpenSubKey("Software\\DraviZa\\AgencyOnlineInt").GetValue("User").ToString().Trim();
-            String Pass = Registry.CurrentUser.OpenSubKey("Software\\DraviZa\\AgencyOnlineInt").GetValue("Pass").ToString().Trim();
-            V_UserCode = Registry.CurrentUser.OpenSubKey("Software\\DraviZa\\AgencyOnlineInt").GetValue("Prg_User").ToString().Trim();
-            P_V_Company = Registry.CurrentUser.OpenSubKey("Software\\DraviZa\\AgencyOnlineInt").GetValue("Prg_Company").ToString().Trim();
+            String ServerName = rk.GetValue("Server").ToString().Trim();
+            String DBName = rk.GetValue("Database").ToString().Trim();
+            String User = rk.GetValue("User").ToString().Trim();
+            String Pass = rk.GetValue("Pass").ToString().Trim();
+            V_UserCode = rk.GetValue("Prg_User").ToString().Trim();
+            P_V_Company = rk.GetValue("Prg_Company").ToString().Trim();
+            rk.Close();
 
 
             if (ServerName.Trim().Length == 0
