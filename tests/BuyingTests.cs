@@ -128,6 +128,7 @@ namespace JallaVo.Tests
             Assert.Equal(0, result.Single().resType);
             Assert.Equal(3150, Acc("select Credit from AccountingTrans where AccountingCode = '159.02.001' and Code10 = 'RenlatorAgency'"));
             Assert.Equal(3150, Acc("select sum(Debit) from AccountingTrans where AccountingCode = '320.01.001'"));
+            Assert.Equal(1, Acc("select count(*) from AccountingTrans a join AccountingTrans v on v.AccountingCode = '191.10' and v.RecId > a.RecId where a.AccountingCode = '159.02.001' and a.Code10 = 'RenlatorAgency'"));
         }
 
         [Fact]
