@@ -13,7 +13,7 @@ namespace JallaVo
         private static string do_SejourBuying()
         {
             string ErrLog = "";
-            SqlCommand cmdAgencyTemp = GenericDataAccess.SqlCreateCommandAgency(P_AgencyConnStr);
+            SqlCommand cmdAgencyTemp = GenericDataAccess.SqlCreateCommand(P_AgencyConnStr);
             cmdAgencyTemp.Parameters.Clear();
             SqlCommand cmdAccTemp = GenericDataAccess.SqlCreateCommand(P_ConnStr);
 

@@ -252,7 +252,7 @@ namespace JallaVo
 							cmd2.Parameters.Clear();
 							cmd2.Parameters.Add("IntVirementId", SqlDbType.Int).Value = intVatId;
 							cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = OwnerVirTrnasId;
-							GenericDataAccess3.ExecuteNonQuery(cmd2);
+							cmd2.ExecuteNonQuery();
 						}
 					}
 					int CurrDecRate = 0;
@@ -674,7 +674,7 @@ namespace JallaVo
 						cmd2.CommandText = "Select Top 1 Isnull(DocumentNo,'') as DocumentNo, Isnull(FormType,0) as FormType,DocumentType,Document,DocumentTypeCode,PayType,Isnull(DocumentDate,'01.01.1900') as DocumentDate from AccountingTrans Where AccOwnerId=@RecId ";
 						cmd2.Parameters.Clear();
 						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(OwnerEntegTransId);
-						DataTable dtPay = GenericDataAccess3.ExecuteSelectCommand(cmd2);
+						DataTable dtPay = GenericDataAccess.ExecuteSelectCommandTransection(cmd2);
 						if (dtPay.Rows.Count > 0)
 						{
 							payType = Convert.ToString(dtPay.Rows[0]["FormType"]).Trim();
@@ -695,14 +695,14 @@ namespace JallaVo
 						cmd2.Parameters.Add("OwDocumentTypeCode", SqlDbType.VarChar).Value = docCode;
 						cmd2.Parameters.Add("OwPayType", SqlDbType.VarChar).Value = payType2;
 						cmd2.Parameters.Add("DocumentNo", SqlDbType.VarChar).Value = docNo;
-						GenericDataAccess3.ExecuteNonQuery(cmd2);
+						cmd2.ExecuteNonQuery();
 					}
 					if (intVatId > 0)
 					{
 						cmd2.CommandText = "Select Top 1 Isnull(DocumentNo,'') as DocumentNo, Isnull(FormType,0) as FormType,DocumentType,Document,DocumentTypeCode,PayType,Isnull(DocumentDate,'01.01.1900') as DocumentDate from AccountingTrans Where AccOwnerId=@RecId ";
 						cmd2.Parameters.Clear();
 						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(intVatId);
-						DataTable dtPay = GenericDataAccess3.ExecuteSelectCommand(cmd2);
+						DataTable dtPay = GenericDataAccess.ExecuteSelectCommandTransection(cmd2);
 						if (dtPay.Rows.Count > 0)
 						{
 							payType = Convert.ToString(dtPay.Rows[0]["FormType"]).Trim();
@@ -723,14 +723,14 @@ namespace JallaVo
 						cmd2.Parameters.Add("OwDocumentTypeCode", SqlDbType.VarChar).Value = docCode;
 						cmd2.Parameters.Add("OwPayType", SqlDbType.VarChar).Value = payType2;
 						cmd2.Parameters.Add("DocumentNo", SqlDbType.VarChar).Value = docNo;
-						GenericDataAccess3.ExecuteNonQuery(cmd2);
+						cmd2.ExecuteNonQuery();
 					}
 					if (OwnerVirTrnasId > 0)
 					{
 						cmd2.CommandText = "Select Top 1 Isnull(DocumentNo,'') as DocumentNo, Isnull(FormType,0) as FormType,DocumentType,Document,DocumentTypeCode,PayType,Isnull(DocumentDate,'01.01.1900') as DocumentDate from AccountingTrans Where AccOwnerId=@RecId ";
 						cmd2.Parameters.Clear();
 						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(OwnerVirTrnasId);
-						DataTable dtPay = GenericDataAccess3.ExecuteSelectCommand(cmd2);
+						DataTable dtPay = GenericDataAccess.ExecuteSelectCommandTransection(cmd2);
 						if (dtPay.Rows.Count > 0)
 						{
 							payType = Convert.ToString(dtPay.Rows[0]["FormType"]).Trim();
@@ -751,7 +751,7 @@ namespace JallaVo
 						cmd2.Parameters.Add("OwDocumentTypeCode", SqlDbType.VarChar).Value = docCode;
 						cmd2.Parameters.Add("OwPayType", SqlDbType.VarChar).Value = payType2;
 						cmd2.Parameters.Add("DocumentNo", SqlDbType.VarChar).Value = docNo;
-						GenericDataAccess3.ExecuteNonQuery(cmd2);
+						cmd2.ExecuteNonQuery();
 					}
 				}
 				catch (Exception er)

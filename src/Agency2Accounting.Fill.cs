@@ -91,7 +91,7 @@ namespace JallaVo
         }
         static void FillBuyingBack()
         {
-            System.Data.SqlClient.SqlCommand cmd = GenericDataAccess.SqlCreateCommandAgency(P_AgencyConnStr);
+            System.Data.SqlClient.SqlCommand cmd = GenericDataAccess.SqlCreateCommand(P_AgencyConnStr);
             cmd.Parameters.Clear();
             System.Data.SqlClient.SqlCommand cmdParam = GenericDataAccess.SqlCreateCommand(P_ConnStr);
             cmd.CommandText = " select   ContRecId, Sum(Yet) as Yet, Sum(AmountEB) as AmountEB, Sum(LocalAmountEB) as LocalAmountEB,   TransferType, Hotel, CInDate, Grup1, COutDate, Operator, Currency, Max(Rate) as Rate,   InvoiceNo, Sum(LocalAmount) as LocalAmount, Sum(Amount) as Amount,   InvoiceDate, Transfer, AccFicheNo, Region, Type, PayPercent,AksEarly  from (    ";

@@ -560,7 +560,7 @@ namespace JallaVo
                             TransRow.CheckoutDate, "A", "", OwDocumentTypeCode, OwDocumentType, OwPayType, OwDocumentDate);
                 }
 
-                GenericDataAccess3.ExecuteNonQuery(cmd4);
+                cmd4.ExecuteNonQuery();
                 cmd3.Transaction = trans;
                 cmd3.ExecuteNonQuery();
             }

@@ -596,8 +596,8 @@ namespace JallaVo
 
         private static void FillSellingBack(int AccInt = 1)
         {
-            SqlCommand cmdAgency = GenericDataAccess.SqlCreateCommandAgency(P_AgencyConnStr);
-            SqlCommand cmdAcc = GenericDataAccess.SqlCreateCommandAgency(P_ConnStr);
+            SqlCommand cmdAgency = GenericDataAccess.SqlCreateCommand(P_AgencyConnStr);
+            SqlCommand cmdAcc = GenericDataAccess.SqlCreateCommand(P_ConnStr);
 
 
             if (V_DataTable_NotTransfered != null)

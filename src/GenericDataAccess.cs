@@ -12,11 +12,6 @@ namespace JallaVo
             return conn.CreateCommand();
         }
 
-        public static SqlCommand SqlCreateCommandAgency(String connStr)
-        {
-            return SqlCreateCommand(connStr);
-        }
-
         public static DataTable ExecuteSelectCommand(SqlCommand command)
         {
             DataTable table = new DataTable();
