@@ -108,7 +108,7 @@ namespace JallaVo
             bul = false;
             for (int i = 0; i < strCheck.Length; i++)
             {
-                if (strCheck[i].ToString().Trim() == "Server")
+                if (strCheck[i].Trim() == "Server")
                 {
                     bul = true;
                     break;
@@ -116,16 +116,13 @@ namespace JallaVo
             }
             if (!bul)
             {
-                if (!bul)
-                {
-                    rk.SetValue("Server", "");
-                }
+                rk.SetValue("Server", "");
             }
 
             bul = false;
             for (int i = 0; i < strCheck.Length; i++)
             {
-                if (strCheck[i].ToString().Trim() == "Database")
+                if (strCheck[i].Trim() == "Database")
                 {
                     bul = true;
                     break;
@@ -133,15 +130,12 @@ namespace JallaVo
             }
             if (!bul)
             {
-                if (!bul)
-                {
-                    rk.SetValue("Database", "");
-                }
+                rk.SetValue("Database", "");
             }
             bul = false;
             for (int i = 0; i < strCheck.Length; i++)
             {
-                if (strCheck[i].ToString().Trim() == "User")
+                if (strCheck[i].Trim() == "User")
                 {
                     bul = true;
                     break;
@@ -149,15 +143,12 @@ namespace JallaVo
             }
             if (!bul)
             {
-                if (!bul)
-                {
-                    rk.SetValue("User", "");
-                }
+                rk.SetValue("User", "");
             }
             bul = false;
             for (int i = 0; i < strCheck.Length; i++)
             {
-                if (strCheck[i].ToString().Trim() == "Pass")
+                if (strCheck[i].Trim() == "Pass")
                 {
                     bul = true;
                     break;
@@ -165,15 +156,12 @@ namespace JallaVo
             }
             if (!bul)
             {
-                if (!bul)
-                {
-                    rk.SetValue("Pass", "");
-                }
+                rk.SetValue("Pass", "");
             }
             bul = false;
             for (int i = 0; i < strCheck.Length; i++)
             {
-                if (strCheck[i].ToString().Trim() == "Prg_User")
+                if (strCheck[i].Trim() == "Prg_User")
                 {
                     bul = true;
                     break;
@@ -181,16 +169,13 @@ namespace JallaVo
             }
             if (!bul)
             {
-                if (!bul)
-                {
-                    rk.SetValue("Prg_User", "");
-                }
+                rk.SetValue("Prg_User", "");
             }
 
             bul = false;
             for (int i = 0; i < strCheck.Length; i++)
             {
-                if (strCheck[i].ToString().Trim() == "Prg_Company")
+                if (strCheck[i].Trim() == "Prg_Company")
                 {
                     bul = true;
                     break;
@@ -198,10 +183,7 @@ namespace JallaVo
             }
             if (!bul)
             {
-                if (!bul)
-                {
-                    rk.SetValue("Prg_Company", "");
-                }
+                rk.SetValue("Prg_Company", "");
             }
 
             String ServerName = rk.GetValue("Server").ToString().Trim();
