@@ -242,7 +242,7 @@ namespace JallaVo
             P_Hotel = Hotel;
             P_TransferCost = TransferCost;
 
-            bool bCntnu = false;
+            bool bStop = false;
             #region Load Parameters
             try
             {
@@ -257,11 +257,11 @@ namespace JallaVo
                 resMessage.resDescription = "Tanım Yükleme Hatası";
                 resMessage.message = "Tanımlar Yüklenirken Bir Hatayla Karşılaşıldı " + Ex.Message;
                 omess.Add(resMessage);
-                bCntnu = true;
+                bStop = true;
             }
             #endregion
             #region  DataSet Fill
-            if (!bCntnu)
+            if (!bStop)
             {
                 try
                 {
@@ -292,10 +292,10 @@ namespace JallaVo
                     resMessage.resDescription = "Kayıt Sorgulama Hatası";
                     resMessage.message = "Kayıtlar Getirilirken Bir Hatayla Karşılaşıldı " + Ex.Message;
                     omess.Add(resMessage);
-                    bCntnu = true;
+                    bStop = true;
                 }
             }
-            if (!bCntnu && !V_Error)
+            if (!bStop && !V_Error)
             {
 
                 if (AccFiche.Rows.Count == 0)
@@ -306,7 +306,7 @@ namespace JallaVo
                     resMessage.resDescription = "Kayıt Bulunamadı";
                     resMessage.message = "Aktarılacak Kayıt Bulunamadı";
                     omess.Add(resMessage);
-                    bCntnu = true;
+                    bStop = true;
                 }
                 else
                 {
@@ -322,7 +322,7 @@ namespace JallaVo
                         resMessage.resDescription = "Aktarım Hatası";
                         resMessage.message = "Aktarım İşleminde Bir Hatayla Karşılaşıldı " + Ex.Message;
                         omess.Add(resMessage);
-                        bCntnu = true;
+                        bStop = true;
                     }
                 }
             }
@@ -351,7 +351,7 @@ namespace JallaVo
             P_InvoiceDate = InvoiceDate;
             P_InvoiceNo = InvoiceNo;
             P_Hotel = Hotel;
-            bool bCntnu = false;
+            bool bStop = false;
 
             #region Service Data
 
@@ -367,11 +367,11 @@ namespace JallaVo
                 resMessage.resDescription = "Kayıt Sorgulama Hatası";
                 resMessage.message = "Kayıtlar Getirilirken Bir Hatayla Karşılaşıldı " + Ex.Message;
                 omess.Add(resMessage);
-                bCntnu = true;
+                bStop = true;
             }
             #endregion
             #region Geri Alma
-            if (!bCntnu)
+            if (!bStop)
             {
                 try
                 {
@@ -399,7 +399,7 @@ namespace JallaVo
                     resMessage.resDescription = "Aktarım Hatası";
                     resMessage.message = "Aktarım İşleminde Bir Hatayla Karşılaşıldı " + Ex.Message;
                     omess.Add(resMessage);
-                    bCntnu = true;
+                    bStop = true;
                 }
             }
             #endregion
@@ -419,7 +419,7 @@ namespace JallaVo
             OnlyTransfer = onlyTransfer;
 
 
-            bool bCntnu = false;
+            bool bStop = false;
             #region Load Parameters
             try
             {
@@ -434,19 +434,19 @@ namespace JallaVo
                 resMessage.resDescription = "Tanım Yükleme Hatası";
                 resMessage.message = "Tanımlar Yüklenirken Bir Hatayla Karşılaşıldı " + Ex.Message;
                 omess.Add(resMessage);
-                bCntnu = true;
+                bStop = true;
             }
             #endregion
 
             #region Service Data
-            if (!bCntnu)
+            if (!bStop)
             {
                 try
                 {
                     Do_SejourSelling();
                     if (omess.Count > 0)
                     {
-                        bCntnu = true;
+                        bStop = true;
                     }
                     else
                     {
@@ -459,7 +459,7 @@ namespace JallaVo
                             resMessage.resDescription = "Kayıt Bulunamadı";
                             resMessage.message = "Aktarılacak Kayıt Bulunamadı ";
                             omess.Add(resMessage);
-                            bCntnu = true;
+                            bStop = true;
                         }
                     }
                 }
@@ -471,13 +471,13 @@ namespace JallaVo
                     resMessage.resDescription = "Kayıt Sorgulama Hatası";
                     resMessage.message = "Kayıtlar Getirilirken Bir Hatayla Karşılaşıldı " + Ex.Message;
                     omess.Add(resMessage);
-                    bCntnu = true;
+                    bStop = true;
                 }
             }
 
             #endregion
 
-            if (!bCntnu)
+            if (!bStop)
             {
                 try
                 {
@@ -491,7 +491,7 @@ namespace JallaVo
                     resMessage.resDescription = "Aktarım Hatası";
                     resMessage.message = "Aktarım İşleminde Bir Hatayla Karşılaşıldı " + Ex.Message;
                     omess.Add(resMessage);
-                    bCntnu = true;
+                    bStop = true;
                 }
 
             }
@@ -508,7 +508,7 @@ namespace JallaVo
             P_InvoiceNo = InvoiceNo;
             P_Operator = Operator;
             OnlyTransfer = onlyTransfer;
-            bool bCntnu = false;
+            bool bStop = false;
             set_V_DataRow_Paramaters();
 
             #region Service Data
@@ -517,7 +517,7 @@ namespace JallaVo
                 FillSellingBack();
                 if (omess.Count > 0)
                 {
-                    bCntnu = true;
+                    bStop = true;
                 }
                 else
                 {
@@ -530,7 +530,7 @@ namespace JallaVo
                         resMessage.resDescription = "Kayıt Bulunamadı";
                         resMessage.message = "Geri Alınacak Kayıt Bulunamadı ";
                         omess.Add(resMessage);
-                        bCntnu = true;
+                        bStop = true;
                     }
                 }
             }
@@ -542,12 +542,12 @@ namespace JallaVo
                 resMessage.resDescription = "Kayıt Sorgulama Hatası";
                 resMessage.message = "Kayıtlar Getirilirken Bir Hatayla Karşılaşıldı " + Ex.Message;
                 omess.Add(resMessage);
-                bCntnu = true;
+                bStop = true;
             }
 
             #endregion
             #region Geri Alma
-            if (!bCntnu)
+            if (!bStop)
             {
                 try
                 {
@@ -566,7 +566,7 @@ namespace JallaVo
                     resMessage.resDescription = "Aktarım Hatası";
                     resMessage.message = "Aktarım İşleminde Bir Hatayla Karşılaşıldı " + Ex.Message;
                     omess.Add(resMessage);
-                    bCntnu = true;
+                    bStop = true;
                 }
             }
             #endregion
