@@ -70,13 +70,13 @@ namespace JallaVo
                 cmd7.CommandText = "Update CurrentOwner Set Deleted =1 ,DeleteDate=@DeleteDate,DeleteUser=@DeleteUser,DeleteRemark=@DeleteRemark  Where Code3 ='RenlatorAgencySale' And AccountingOwnerId=@AccountingOwnerId ";
             }
 
-            int I_CurrentOwner = 0;
-            int I_CurrentOwner2 = 0;
+            int I_AccOwnerId = 0;
+            int I_AccOwnerId2 = 0;
             DataTable dt = null;
             DataTable dt2 = null;
             try
             {
-           var cus = from row in accdataset.NotTransferedSale.AsEnumerable()
+           var invoices = from row in accdataset.NotTransferedSale.AsEnumerable()
                       group row by new { row.Tarih,row.InvoiceNo,row.OperatorCode } into grp
                       select new { InvoiceDate = grp.Key.Tarih,InvoiceNo= grp.Key.InvoiceNo,Operator= grp.Key.OperatorCode };
 
@@ -93,10 +93,10 @@ namespace JallaVo
 
                    foreach (DataRow row2 in dt.Rows)
                    {
-                       I_CurrentOwner = (int)row2["RecId"];
+                       I_AccOwnerId = (int)row2["RecId"];
 
                        cmd8.Parameters.Clear();
-                       cmd8.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_CurrentOwner;
+                       cmd8.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_AccOwnerId;
                        DataTable dt3 = GenericDataAccess.ExecuteSelectCommandTransection(cmd8);
 
                        if (I_DeletedParameter == 1)
@@ -104,16 +104,16 @@ namespace JallaVo
                            if (dt3.Rows.Count == 0)
                            {
                                cmd3.Parameters.Clear();
-                               cmd3.Parameters.Add("RecId", SqlDbType.Int).Value = I_CurrentOwner;
+                               cmd3.Parameters.Add("RecId", SqlDbType.Int).Value = I_AccOwnerId;
                                cmd3.ExecuteNonQuery();
                            }
 
                            cmd9.Parameters.Clear();
-                           cmd9.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_CurrentOwner;
+                           cmd9.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_AccOwnerId;
                            cmd9.ExecuteNonQuery();
 
                            cmd7.Parameters.Clear();
-                           cmd7.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = I_CurrentOwner;
+                           cmd7.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = I_AccOwnerId;
                            cmd7.ExecuteNonQuery();
                        }
                        else
@@ -124,7 +124,7 @@ namespace JallaVo
                                cmd3.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value =  DateTime.Now.Date;
                                cmd3.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
                                cmd3.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
-                               cmd3.Parameters.Add("RecId", SqlDbType.Int).Value = I_CurrentOwner;
+                               cmd3.Parameters.Add("RecId", SqlDbType.Int).Value = I_AccOwnerId;
                                cmd3.ExecuteNonQuery();
                            }
 
@@ -132,30 +132,30 @@ namespace JallaVo
                            cmd9.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value = DateTime.Now.Date;
                            cmd9.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
                            cmd9.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
-                           cmd9.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_CurrentOwner;
+                           cmd9.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_AccOwnerId;
                            cmd9.ExecuteNonQuery();
 
                            cmd7.Parameters.Clear();
                            cmd7.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value = DateTime.Now.Date;
                            cmd7.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
                            cmd7.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
-                           cmd7.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = I_CurrentOwner;
+                           cmd7.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = I_AccOwnerId;
                            cmd7.ExecuteNonQuery();
                        }
-                       if (I_CurrentOwner != 0)
+                       if (I_AccOwnerId != 0)
                        {
                             cmd6.Parameters.Clear();
-                           cmd6.Parameters.Add("SourceId", SqlDbType.Int).Value = I_CurrentOwner;
+                           cmd6.Parameters.Add("SourceId", SqlDbType.Int).Value = I_AccOwnerId;
                            dt2 = GenericDataAccess.ExecuteSelectCommandTransection(cmd6);
 
                            if (dt.Rows.Count > 0)
                            {
                                foreach (DataRow row3 in dt2.Rows)
                                {
-                                   I_CurrentOwner2 = (int)row3["RecId"];
+                                   I_AccOwnerId2 = (int)row3["RecId"];
 
                                    cmd8.Parameters.Clear();
-                                   cmd8.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_CurrentOwner2;
+                                   cmd8.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_AccOwnerId2;
                                    DataTable dt4 = GenericDataAccess.ExecuteSelectCommandTransection(cmd8);
 
                                    if (I_DeletedParameter == 1)
@@ -163,12 +163,12 @@ namespace JallaVo
                                        if (dt4.Rows.Count == 0)
                                        {
                                            cmd3.Parameters.Clear();
-                                           cmd3.Parameters.Add("RecId", SqlDbType.Int).Value = I_CurrentOwner2;
+                                           cmd3.Parameters.Add("RecId", SqlDbType.Int).Value = I_AccOwnerId2;
                                            cmd3.ExecuteNonQuery();
                                        }
 
                                        cmd9.Parameters.Clear();
-                                       cmd9.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_CurrentOwner2;
+                                       cmd9.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_AccOwnerId2;
                                        cmd9.ExecuteNonQuery();
                                    }
                                    else
@@ -179,7 +179,7 @@ namespace JallaVo
                                            cmd3.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value = DateTime.Now.Date;
                                            cmd3.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
                                            cmd3.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
-                                           cmd3.Parameters.Add("RecId", SqlDbType.Int).Value = I_CurrentOwner2;
+                                           cmd3.Parameters.Add("RecId", SqlDbType.Int).Value = I_AccOwnerId2;
                                            cmd3.ExecuteNonQuery();
                                        }
 
@@ -187,7 +187,7 @@ namespace JallaVo
                                        cmd9.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value = DateTime.Now.Date;
                                        cmd9.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
                                        cmd9.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
-                                       cmd9.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_CurrentOwner2;
+                                       cmd9.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = I_AccOwnerId2;
                                        cmd9.ExecuteNonQuery();
                                    }
                                }
@@ -197,7 +197,7 @@ namespace JallaVo
                }
            }
 
-           foreach (var c in cus)
+           foreach (var c in invoices)
            {
 
                if (OnlyTransfer)
@@ -381,12 +381,9 @@ namespace JallaVo
 
         private static void  SejourSellingTransfer()
         {
-            int localat = 0;
-            int localat2 = 0;
             int TransInt = 0;
-            int AccInt = 0;
             int AccOwnerId = 0;
-            int currentOwnerId = 1;
+            int currentOwnerId = 0;
             string currentOwnerclm1 = "";
             string currentOwnerclm2 = "";
             string currentOwnerclm3 = "";
@@ -398,9 +395,9 @@ namespace JallaVo
             string currentOwnerclm9 = "";
             string currentOwnerclm10 = "";
 
-            string OwDocumentTypeCode = null;
-            string OwDocumentType = null;
             string OwPayType = null;
+            string OwDocument = null;
+            string OwDocumentTypeCode = null;
             int OwPayCondition = 0;
             int OwPayDate = 0;
             DateTime OwDocumentDate = new DateTime(1900, 1, 1);
@@ -425,11 +422,11 @@ namespace JallaVo
             if ((int)V_DataRow_Paramaters["FicheCode2Server"] == 1)
                 currentOwnerclm2 = "";
 
-            var linq = from row in sednadataset.AccountingTrans.AsEnumerable()
+            var invoices = from row in sednadataset.AccountingTrans.AsEnumerable()
                        group row by new { row.AccOwnerId, row.Code8, row.DocumentNo,row.DueDate } into grp
-                       select new { AccInt=grp.Key.AccOwnerId ,localamount = grp.Sum(r => r.Debit), Operator = grp.Key.Code8,InvoiceNo=grp.Key.DocumentNo,InvoiceDate=grp.Key.DueDate};
+                       select new { AccOwnerId=grp.Key.AccOwnerId ,localamount = grp.Sum(r => r.Debit), Operator = grp.Key.Code8,InvoiceNo=grp.Key.DocumentNo,InvoiceDate=grp.Key.DueDate};
 
-            DateTime MinDate = linq.Min(r => r.InvoiceDate);
+            DateTime MinDate = invoices.Min(r => r.InvoiceDate);
             if (IsPeriodLocked(P_V_Company, MinDate))
             {
                 ResultMessage mess = new ResultMessage();
@@ -442,11 +439,11 @@ namespace JallaVo
                 cnn2.Close();
                 return;
             }
-            foreach (var LinqRow in linq )
+            foreach (var invoice in invoices )
             { 
             
-             var link = from row in sednadataset.AccountingTrans.AsEnumerable()
-                        where row.AccOwnerId == LinqRow.AccInt 
+             var TransRows = from row in sednadataset.AccountingTrans.AsEnumerable()
+                        where row.AccOwnerId == invoice.AccOwnerId 
                          orderby row.RowNo
                         select row;
 
@@ -457,14 +454,14 @@ namespace JallaVo
                 cmd2.Transaction = trans;
                 FicheNo = Convert.ToInt32(cmd2.ExecuteScalar());
 
-                localat = do_Insert_AccountingOwner(cnn, trans, link.First().DueDate, 3
+                AccOwnerId = do_Insert_AccountingOwner(cnn, trans, TransRows.First().DueDate, 3
                 , FicheNo
                 , P_V_Company
                 , currentOwnerclm1
                 , currentOwnerclm2
                 , "RenlatorAgencySale", ""
                 , 0
-                , Convert.ToDecimal(LinqRow.localamount)
+                , invoice.localamount
                 , DateTime.Now.Date
                 , V_UserCode
                 , null
@@ -474,26 +471,26 @@ namespace JallaVo
                 , ""
                 , DateTime.Now.Date
                 , 0
-                , LinqRow.InvoiceNo);
+                , invoice.InvoiceNo);
 
 
-                OwDocumentTypeCode = "0";
-                OwDocumentType = "";
                 OwPayType = "0";
+                OwDocument = "";
+                OwDocumentTypeCode = "0";
                 OwPayCondition = 0;
                 OwPayDate = 0;
                 OwDocumentDate = new DateTime(1900, 1, 1);
    
-                    OwPayType="2";
-                    OwDocumentDate = link.First().DueDate;
+                    OwDocumentTypeCode="2";
+                    OwDocumentDate = TransRows.First().DueDate;
 
 
                 SqlCommand cmd4 = cnn.CreateCommand();
                 cmd4.Connection = cnn;
                 cmd4.Transaction = trans;
-                cmd4.CommandText = "Update AccountingOwner Set Total =(select Sum(Debit) from AccountingTrans with (nolock)  Where AccOwnerId=@RecId)  ,OwFormType=2 ,OwDocumentType=0 ,OwDocument='" + OwDocumentType + "' ,OwDocumentTypeCode='" + OwPayType + "' ,OwPayType='" + OwDocumentTypeCode + "' ,OwDocumentDate=@DocumentDate  Where RecId=@RecId";
+                cmd4.CommandText = "Update AccountingOwner Set Total =(select Sum(Debit) from AccountingTrans with (nolock)  Where AccOwnerId=@RecId)  ,OwFormType=2 ,OwDocumentType=0 ,OwDocument='" + OwDocument + "' ,OwDocumentTypeCode='" + OwDocumentTypeCode + "' ,OwPayType='" + OwPayType + "' ,OwDocumentDate=@DocumentDate  Where RecId=@RecId";
                 cmd4.Parameters.Clear();
-                cmd4.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(localat);
+                cmd4.Parameters.Add("RecId", SqlDbType.Int).Value = AccOwnerId;
                 cmd4.Parameters.Add("DocumentDate", SqlDbType.DateTime).Value = OwDocumentDate;
 
 
@@ -501,22 +498,22 @@ namespace JallaVo
                 if ((int)V_DataRow_Paramaters["TransferDocSType"] == 0)
                 {
                         TransferDocAtm = 1;
-                        localat2 = do_Insert_CurrentOwner(cnn, trans,
-                                       link.First().DueDate,
+                        currentOwnerId = do_Insert_CurrentOwner(cnn, trans,
+                                       TransRows.First().DueDate,
                                        1,
-                                       LinqRow.InvoiceNo,
-                                       link.First().AccountingCode,
+                                       invoice.InvoiceNo,
+                                       TransRows.First().AccountingCode,
                                        currentOwnerclm1,
                                        currentOwnerclm2,
                                        "RenlatorAgencySale", "",
                                        0,
-                                       link.First().Debit + link.First().Credit,
+                                       TransRows.First().Debit + TransRows.First().Credit,
                                        DateTime.Now.Date,
                                        V_UserCode,
                                        "",
                                        Convert.ToString(V_DataRow_Paramaters["AuthBCode"]),
-                                       link.First().Company,
-                                       localat,
+                                       TransRows.First().Company,
+                                       AccOwnerId,
                                        "",
                                        DateTime.Now.Date,
                                        "",
@@ -525,15 +522,15 @@ namespace JallaVo
                                        "",
                                        0,
                                        "0",
-                                       link.First().CurrDebit + link.First().CurrCredit,
-                                       link.First().Curr,
+                                       TransRows.First().CurrDebit + TransRows.First().CurrCredit,
+                                       TransRows.First().Curr,
                                        OwPayCondition,
                                        OwPayDate,
-                                       OwPayType,
+                                       OwDocumentTypeCode,
                                        OwDocumentDate);
                  }
 
-                foreach (RenlatorDataSet.AccountingTransRow TransRow in link)
+                foreach (RenlatorDataSet.AccountingTransRow TransRow in TransRows)
                 {
                     if ((int)V_DataRow_Paramaters["TransferDocSType"] == 0 )
                     {
@@ -545,8 +542,8 @@ namespace JallaVo
                         }
                     }
 
-                    AccInt = do_Insert_AccountingTrans(cnn, trans,
-                         localat,
+                    TransInt = do_Insert_AccountingTrans(cnn, trans,
+                         AccOwnerId,
                          0,
                          TransRow.Remark1, TransRow.Remark2, TransRow.Debit, TransRow.Credit, TransRow.Curr, TransRow.Rate
                          , TransRow.CurrDebit, TransRow.CurrCredit, TransRow.DocumentNo, TransferDocAtm
@@ -555,9 +552,9 @@ namespace JallaVo
                          , 0, TransRow.Code12, 0, TransRow.Cost, 0
                          , TransRow.Company
                           , null, "", TransRow.AccountingCode, Convert.ToString(V_DataRow_Paramaters["AuthBCode"])
-                        , TransRow.Ammount, TransRow.UnitPrice, (int)TransRow.VatRatio, 0, 0, TransRow.CurrUnitPrice, 1, TransRow.VatSum, TransRow.VatCurrSum, 0, TransRow.ActionType
-                          , localat2, 2, 0, "", 0, TransRow.DueDate, 0, 0, 0, TransRow.CheckinDate,
-                            TransRow.CheckoutDate, "A", "", OwDocumentTypeCode, OwDocumentType, OwPayType, OwDocumentDate);
+                        , TransRow.Ammount, TransRow.UnitPrice, TransRow.VatRatio, 0, 0, TransRow.CurrUnitPrice, 1, TransRow.VatSum, TransRow.VatCurrSum, 0, TransRow.ActionType
+                          , currentOwnerId, 2, 0, "", 0, TransRow.DueDate, 0, 0, 0, TransRow.CheckinDate,
+                            TransRow.CheckoutDate, "A", "", OwPayType, OwDocument, OwDocumentTypeCode, OwDocumentDate);
                 }
 
                 cmd4.ExecuteNonQuery();
@@ -597,10 +594,10 @@ namespace JallaVo
                     cmd.CommandText = "Update InvoiceMatch Set InvoiceNo = @FatNo ,AccInt = 1,AccIntNo=@AccIntNo  FROM            Region with (nolock) INNER JOIN                           Hotel with (nolock) ON Region.RecId = Hotel.Region INNER JOIN                           SubRegion with (nolock) ON Region.SubRegionId = SubRegion.RecId RIGHT OUTER JOIN                           InvoiceMatch with (nolock) INNER JOIN                           InvoiceCalcControl with (nolock) ON InvoiceMatch.InvoiceControlId = InvoiceCalcControl.RecId RIGHT OUTER JOIN                           ReservationDetail with (nolock) ON InvoiceCalcControl.ResDetailId = ReservationDetail.RecId LEFT OUTER JOIN                           Reservation with (nolock) ON ReservationDetail.ReservationId = Reservation.RecId LEFT OUTER JOIN                           Operator with (nolock) ON Operator.RecId = CASE WHEN ReservationDetail.SaleInvoiceHotel = 1 THEN ReservationDetail.SaleOperatorId ELSE Reservation.OperatorId END ON                            Hotel.RecId = ReservationDetail.HotelId LEFT OUTER JOIN                          Currency with (nolock) ON InvoiceCalcControl.CurrencyId = Currency.RecId  WHERE        (InvoiceCalcControl.BuySale = 1) AND (ReservationDetail.ReservationType <> 3) AND (InvoiceCalcControl.ServiceType IN (1, 2, 3, 4, 5, 6, 7, 8, 9)) AND (InvoiceMatch.Type IN (0, 2, 3, 4)) AND                            (ReservationDetail.Balloon = 0) AND (InvoiceMatch.InvoiceNo = @FatNo) AND (InvoiceMatch.InvoiceDate = @InvoiceDate)                            AND (InvoiceCalcControl.Lock = 1) AND (ISNULL(InvoiceMatch.AccInt, 0) = 0) and Operator.OperatorCode =@OperatorCode";
                 }
                 cmd.Parameters.Clear();
-                cmd.Parameters.Add("FatNo", SqlDbType.VarChar).Value = LinqRow.InvoiceNo;
+                cmd.Parameters.Add("FatNo", SqlDbType.VarChar).Value = invoice.InvoiceNo;
                 cmd.Parameters.Add("AccIntNo", SqlDbType.Int).Value = FicheNo;
-                cmd.Parameters.Add("InvoiceDate", SqlDbType.DateTime).Value = LinqRow.InvoiceDate;
-                cmd.Parameters.Add("OperatorCode", SqlDbType.VarChar).Value = LinqRow.Operator;
+                cmd.Parameters.Add("InvoiceDate", SqlDbType.DateTime).Value = invoice.InvoiceDate;
+                cmd.Parameters.Add("OperatorCode", SqlDbType.VarChar).Value = invoice.Operator;
                 cmd.ExecuteNonQuery();
 
                 trans2.Commit();
