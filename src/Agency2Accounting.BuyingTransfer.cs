@@ -13,16 +13,15 @@ namespace JallaVo
 		{
 			decimal CurrLocal = default(decimal);
 			decimal CurrLocalVat = default(decimal);
-			int intVatId = 0;
-			int OwnerEntegTransId = 0;
-			int SelintVatId = 0;
-			int OwnerVirTrnasId = 0;
+			int AccOwnerId = 0;
+			int SaleOwnerId = 0;
+			int VirementOwnerId = 0;
 			int accTransId = 0;
-			int OwnerMasterTransId = 0;
-			int SejouraccOwnId = 0;
-			int SeleFicheId = 0;
-			int RecourseProfil = 0;
-			int CurrencyRatio = 1;
+			int CurrentOwnerId = 0;
+			int FicheNo = 0;
+			int SaleFicheNo = 0;
+			int ProfilType = 0;
+			int VatInc = 1;
 			string FicheCode = "";
 			string OwnerCode = "";
 			string Code1Value = "";
@@ -33,7 +32,7 @@ namespace JallaVo
 			string Code6Value = "";
 			string Code7Value = "";
 			string EInvUnit = "";
-			DateTime? C3AssetBlockDate = null;
+			DateTime? DeleteDate = null;
 			SqlConnection newconn = new SqlConnection(P_ConnStr);
 			SqlConnection SejConn = new SqlConnection(P_AgencyConnStr);
 			newconn.Open();
@@ -145,13 +144,13 @@ namespace JallaVo
 				//Take Transfer Info
 				string newInvoiceNo = result.InvoiceNo;
 				int EformType = 0;
-				OwnerMasterTransId = 0;
+				CurrentOwnerId = 0;
 				mytrans = newconn.BeginTransaction(IsolationLevel.ReadCommitted);
 				try
 				{
 					//New SejourFiche Should be build here
 					getidCommand.Transaction = mytrans;
-					SejouraccOwnId = Convert.ToInt32(getidCommand.ExecuteScalar());
+					FicheNo = Convert.ToInt32(getidCommand.ExecuteScalar());
 					getidCommandupd.Transaction = mytrans;
 					getidCommandupd.ExecuteNonQuery();
 					DataRow[] resLinesBuying;
@@ -221,24 +220,23 @@ namespace JallaVo
 							}
 						}
 					}
-					intVatId = do_Insert_AccountingOwner(newconn, mytrans, result.InvoiceDate, 3, SejouraccOwnId, (string)resLinesBuying[0]["Company"], FicheCode, OwnerCode, "RenlatorAgency", strRemarck, 0, CurrLocal, DateTime.Now.Date, V_UserCode, C3AssetBlockDate, "", (string)V_DataRow_Paramaters["AuthBCode"], "", 0, "", DateTime.Now.Date, 0, result.InvoiceNo);
-					SelintVatId = intVatId;
+					AccOwnerId = do_Insert_AccountingOwner(newconn, mytrans, result.InvoiceDate, 3, FicheNo, (string)resLinesBuying[0]["Company"], FicheCode, OwnerCode, "RenlatorAgency", strRemarck, 0, CurrLocal, DateTime.Now.Date, V_UserCode, DeleteDate, "", (string)V_DataRow_Paramaters["AuthBCode"], "", 0, "", DateTime.Now.Date, 0, result.InvoiceNo);
 					if (Eledger == 1)
 					{
 						if (resultLinesVirVol.Length > 0)
 						{
 							getidCommand.Transaction = mytrans;
-							int OldFicheId = Convert.ToInt32(getidCommand.ExecuteScalar());
+							int VirementFicheNo = Convert.ToInt32(getidCommand.ExecuteScalar());
 							getidCommandupd.Transaction = mytrans;
 							getidCommandupd.ExecuteNonQuery();
-							OwnerVirTrnasId = do_Insert_AccountingOwner(newconn, mytrans, result.InvoiceDate, 3, OldFicheId, (string)resLinesBuying[0]["Company"], FicheCode, OwnerCode, "RenlatorAgency", strRemarck, 0, CurrLocalVat, DateTime.Now.Date, V_UserCode, C3AssetBlockDate, "", (string)V_DataRow_Paramaters["AuthBCode"], "", 0, "", DateTime.Now.Date, 0, result.InvoiceNo);
+							VirementOwnerId = do_Insert_AccountingOwner(newconn, mytrans, result.InvoiceDate, 3, VirementFicheNo, (string)resLinesBuying[0]["Company"], FicheCode, OwnerCode, "RenlatorAgency", strRemarck, 0, CurrLocalVat, DateTime.Now.Date, V_UserCode, DeleteDate, "", (string)V_DataRow_Paramaters["AuthBCode"], "", 0, "", DateTime.Now.Date, 0, result.InvoiceNo);
 						}
 					}
 					if (Eledger == 1)
 					{
 						if (resultLinesVirVol.Length > 0)
 						{
-							WriteVirement(resultLinesVirVol, OwnerVirTrnasId, getidCommand, mytrans, newconn, result.InvoiceDate);
+							WriteVirement(resultLinesVirVol, VirementOwnerId, getidCommand, mytrans, newconn, result.InvoiceDate);
 						}
 					}
 					SqlCommand cmd2 = newconn.CreateCommand();
@@ -250,34 +248,34 @@ namespace JallaVo
 						{
 							cmd2.CommandText = "Update AccountingOwner Set IntVirementId=@IntVirementId Where RecId = @RecId";
 							cmd2.Parameters.Clear();
-							cmd2.Parameters.Add("IntVirementId", SqlDbType.Int).Value = intVatId;
-							cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = OwnerVirTrnasId;
+							cmd2.Parameters.Add("IntVirementId", SqlDbType.Int).Value = AccOwnerId;
+							cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = VirementOwnerId;
 							cmd2.ExecuteNonQuery();
 						}
 					}
-					int CurrDecRate = 0;
-					decimal LocalDecRate = 0;
-					decimal CRate = 0;
-					decimal CurrRate = 0;
+					int ActionType = 0;
+					decimal Quantity = 0;
+					decimal UnitPrice = 0;
+					decimal CurrUnitPrice = 0;
 					int eInvoice = 0;
-					string coreDetails = "0";
-					string FinIslemRefNo = "";
-					string SubeKodu = "0";
-					DateTime SevkTarihi = new DateTime(1900, 1, 1);
-					SubeKodu = "2";
-					SevkTarihi = result.InvoiceDate;
+					string OwPayType = "0";
+					string OwDocument = "";
+					string OwDocumentTypeCode = "0";
+					DateTime OwDocumentDate = new DateTime(1900, 1, 1);
+					OwDocumentTypeCode = "2";
+					OwDocumentDate = result.InvoiceDate;
 					//AccountingTrans will come here
 					int ii = 0;
 					for (ii = 0; ii < resLinesBuying.Length; ii++)
 					{
-						resLinesBuying[ii]["AccOwnerId"] = intVatId;
+						resLinesBuying[ii]["AccOwnerId"] = AccOwnerId;
 						decimal CVatLocal = (decimal)resLinesBuying[ii]["Vat"];
 						decimal CVatCurr = (decimal)resLinesBuying[ii]["VatCurr"];
 						if ((int)resLinesBuying[ii]["OrderNo"] == 2)
 						{
 							if ((int)V_DataRow_Paramaters["TransferDocBType"] == 0 || (int)resLinesBuying[ii]["Return"] == 1)
 							{
-								RecourseProfil = 0;
+								ProfilType = 0;
 								if ((int)resLinesBuying[ii]["Return"] == 0)
 								{
 									EformType = 2;
@@ -298,7 +296,7 @@ namespace JallaVo
 										{
 											newInvoiceNo = Get_EInvoiceNo(cmdEInvoice, 0, 1, (string)resLinesBuying[ii]["Company"], (DateTime)resLinesBuying[ii]["FicheDate"]);
 											eInvoice = 1;
-											RecourseProfil = (int)dtEInvoice.Rows[0]["ProfilType"];
+											ProfilType = (int)dtEInvoice.Rows[0]["ProfilType"];
 											cmdEInvoice.CommandText = "Select Top 1 Unit From EInvUnitType Where DefaultUnit=1";
 											DataTable dtEinvUnit = GenericDataAccess.ExecuteSelectCommand(cmdEInvoice);
 											if (dtEinvUnit.Rows.Count > 0)
@@ -308,13 +306,13 @@ namespace JallaVo
 										}
 									}
 								}
-								OwnerMasterTransId = do_Insert_CurrentOwner(newconn, mytrans, (DateTime)resLinesBuying[ii]["FicheDate"], EformType, newInvoiceNo, (string)resLinesBuying[ii]["AccCode"], FicheCode, OwnerCode, "RenlatorAgency", strRemarck, 0, (decimal)resLinesBuying[ii]["Credit"] + (decimal)resLinesBuying[ii]["Debit"], DateTime.Now.Date, V_UserCode, "", (string)V_DataRow_Paramaters["AuthBCode"], (string)resLinesBuying[ii]["Company"], intVatId, "", DateTime.Now.Date, "", "A", 0, "", 0, "0", (decimal)resLinesBuying[ii]["CreditCurr"] + (decimal)resLinesBuying[ii]["DebitCurr"], (string)resLinesBuying[ii]["Currency"], eInvoice, RecourseProfil, SubeKodu, SevkTarihi); //Transferred Owner id
+								CurrentOwnerId = do_Insert_CurrentOwner(newconn, mytrans, (DateTime)resLinesBuying[ii]["FicheDate"], EformType, newInvoiceNo, (string)resLinesBuying[ii]["AccCode"], FicheCode, OwnerCode, "RenlatorAgency", strRemarck, 0, (decimal)resLinesBuying[ii]["Credit"] + (decimal)resLinesBuying[ii]["Debit"], DateTime.Now.Date, V_UserCode, "", (string)V_DataRow_Paramaters["AuthBCode"], (string)resLinesBuying[ii]["Company"], AccOwnerId, "", DateTime.Now.Date, "", "A", 0, "", 0, "0", (decimal)resLinesBuying[ii]["CreditCurr"] + (decimal)resLinesBuying[ii]["DebitCurr"], (string)resLinesBuying[ii]["Currency"], eInvoice, ProfilType, OwDocumentTypeCode, OwDocumentDate); //Transferred Owner id
 							}
 							}
 						int virement = 0;
 						if ((int)V_DataRow_Paramaters["TransferDocBType"] == 0 || (int)resLinesBuying[ii]["Return"] == 1)
 							{
-								CurrDecRate = (int)resLinesBuying[ii]["OrderNo"];
+								ActionType = (int)resLinesBuying[ii]["OrderNo"];
 								if ((int)resLinesBuying[ii]["Return"] == 0)
 								{
 									EformType = 2;
@@ -365,15 +363,15 @@ namespace JallaVo
 
 							if ((int)resLinesBuying[ii]["OrderNo"] == 0)
 							{
-								LocalDecRate = 1;
-								CRate = (decimal)resLinesBuying[ii]["Debit"] + (decimal)resLinesBuying[ii]["Credit"];
-								CurrRate = (decimal)resLinesBuying[ii]["DebitCurr"] + (decimal)resLinesBuying[ii]["CreditCurr"];
+								Quantity = 1;
+								UnitPrice = (decimal)resLinesBuying[ii]["Debit"] + (decimal)resLinesBuying[ii]["Credit"];
+								CurrUnitPrice = (decimal)resLinesBuying[ii]["DebitCurr"] + (decimal)resLinesBuying[ii]["CreditCurr"];
 							}
 							else
 							{
-								LocalDecRate = 0;
-								CRate = 0;
-								CurrRate = 0;
+								Quantity = 0;
+								UnitPrice = 0;
+								CurrUnitPrice = 0;
 							}
 							//Defining Regions
 							if ((int)V_DataRow_Paramaters["UseRegion"] == 0)
@@ -447,10 +445,10 @@ namespace JallaVo
 										break;
 								}
 							}
-							int resivedCID = EformType;
+							int DocumentType = EformType;
 							if ((int)resLinesBuying[ii]["RowId"] == 4 || (int)resLinesBuying[ii]["RowId"] == 5 || (int)resLinesBuying[ii]["RowId"] == 6 || (int)resLinesBuying[ii]["RowId"] == 7 )
 							{
-								resivedCID = 0;
+								DocumentType = 0;
 							}
 							string htlRemarckAcc = (string)resLinesBuying[ii]["Remark"];
 							if (eInvoice > 0)
@@ -467,16 +465,16 @@ namespace JallaVo
 							{
 								curCRate = System.Math.Round(((decimal)resLinesBuying[ii]["Debit"] + (decimal)resLinesBuying[ii]["Credit"]) / ((decimal)resLinesBuying[ii]["DebitCurr"] + (decimal)resLinesBuying[ii]["CreditCurr"]), 6);
 							}
-							accTransId = do_Insert_AccountingTrans(newconn, mytrans, intVatId, 0, htlRemarckAcc, VatExc, (decimal)resLinesBuying[ii]["Debit"]
+							accTransId = do_Insert_AccountingTrans(newconn, mytrans, AccOwnerId, 0, htlRemarckAcc, VatExc, (decimal)resLinesBuying[ii]["Debit"]
 																		, (decimal)resLinesBuying[ii]["Credit"], (string)resLinesBuying[ii]["Currency"], curCRate
 																		, (decimal)resLinesBuying[ii]["DebitCurr"], (decimal)resLinesBuying[ii]["CreditCurr"], (string)resLinesBuying[ii]["InvoiceNo"]
-																		, resivedCID, Code1Value, Code2Value, Region, Code4Value, Code5Value, Code6Value, Code7Value
-																		, "", (string)resLinesBuying[ii]["Code9"], "RenlatorAgency", 0, (decimal)(int)resLinesBuying[ii]["Code12"], 0, (int)resLinesBuying[ii]["CostCenter"], 0
-																		, (string)resLinesBuying[ii]["Company"], C3AssetBlockDate, "", (string)resLinesBuying[ii]["AccCode"]
-																		, (string)V_DataRow_Paramaters["AuthBCode"], LocalDecRate, CRate, (int)resLinesBuying[ii]["VatRatio"]
-																		, 0, 0, CurrRate, CurrencyRatio, CVatLocal, CVatCurr
-																		, 0, CurrDecRate, OwnerMasterTransId, virement, 0, "", 0, (DateTime)resLinesBuying[ii]["FicheDate"], 0, 0
-																		, 0, (DateTime)resLinesBuying[ii]["CInDate"], (DateTime)resLinesBuying[ii]["COutDate"], "A", EInvUnit, coreDetails, FinIslemRefNo, SubeKodu, SevkTarihi); //Transfered Accounting Transid
+																		, DocumentType, Code1Value, Code2Value, Region, Code4Value, Code5Value, Code6Value, Code7Value
+																		, "", (string)resLinesBuying[ii]["Code9"], "RenlatorAgency", 0, (int)resLinesBuying[ii]["Code12"], 0, (int)resLinesBuying[ii]["CostCenter"], 0
+																		, (string)resLinesBuying[ii]["Company"], DeleteDate, "", (string)resLinesBuying[ii]["AccCode"]
+																		, (string)V_DataRow_Paramaters["AuthBCode"], Quantity, UnitPrice, (int)resLinesBuying[ii]["VatRatio"]
+																		, 0, 0, CurrUnitPrice, VatInc, CVatLocal, CVatCurr
+																		, 0, ActionType, CurrentOwnerId, virement, 0, "", 0, (DateTime)resLinesBuying[ii]["FicheDate"], 0, 0
+																		, 0, (DateTime)resLinesBuying[ii]["CInDate"], (DateTime)resLinesBuying[ii]["COutDate"], "A", EInvUnit, OwPayType, OwDocument, OwDocumentTypeCode, OwDocumentDate); //Transfered Accounting Transid
 							resLinesBuying[ii]["AccTransId"] = accTransId;
 					}
 					//When it is closed for master business
@@ -492,7 +490,7 @@ namespace JallaVo
 						}
 						FicheCode = (string)V_DataRow_Paramaters["OwnerCodeS"];
 						getidCommandSale.Transaction = mytrans;
-						SeleFicheId = Convert.ToInt32(getidCommandSale.ExecuteScalar());
+						SaleFicheNo = Convert.ToInt32(getidCommandSale.ExecuteScalar());
 
 						string SelHotel = P_TransferCost == 1 ? "" : " And Hotel = '" + result.Hotel.Replace("'", "''") + "'";
 						CurrLocal = (decimal)AccFiche.Compute("Sum(Debit)", "TransferType='" + V_TransferType_Selling + "' And InvoiceNo = '" + result.InvoiceNo + "'" + SelHotel + " And FicheDate = '" + result.InvoiceDate.ToString() + "'");
@@ -507,14 +505,14 @@ namespace JallaVo
 								FicheCode = Convert.IsDBNull(newrowsHotelParamDestSel[0]["Destination"]) ? "" : (string)newrowsHotelParamDestSel[0]["Destination"];
 							}
 						}
-						OwnerEntegTransId = do_Insert_AccountingOwner(newconn, mytrans, result.InvoiceDate, 3, SeleFicheId, (string)resLinesBuying[0]["Company"], FicheCode, OwnerCode, "RenlatorAgency", "", 0, CurrLocal, DateTime.Now.Date, V_UserCode,
-						C3AssetBlockDate, "", (string)V_DataRow_Paramaters["AuthSCode"], "", 0, "", DateTime.Now.Date, SelintVatId, result.InvoiceNo);
-						CurrDecRate = 0;
+						SaleOwnerId = do_Insert_AccountingOwner(newconn, mytrans, result.InvoiceDate, 3, SaleFicheNo, (string)resLinesBuying[0]["Company"], FicheCode, OwnerCode, "RenlatorAgency", "", 0, CurrLocal, DateTime.Now.Date, V_UserCode,
+						DeleteDate, "", (string)V_DataRow_Paramaters["AuthSCode"], "", 0, "", DateTime.Now.Date, AccOwnerId, result.InvoiceNo);
+						ActionType = 0;
 						EformType = 0;
 						eInvoice = 0;
 						for (int iEg = 0; iEg < resLinesSelling.Length; iEg++)
 						{
-							resLinesSelling[iEg]["AccOwnerId"] = OwnerEntegTransId;
+							resLinesSelling[iEg]["AccOwnerId"] = SaleOwnerId;
 							decimal CVatLocal = 0;
 							decimal CVatCurr = 0;
 							if ((int)resLinesSelling[iEg]["OrderNo"] == 2 || (int)resLinesSelling[iEg]["OrderNo"] == 0)
@@ -536,7 +534,7 @@ namespace JallaVo
 								CVatCurr = 0;
 							}
 							newInvoiceNo = (string)resLinesSelling[iEg]["InvoiceNo"];
-							RecourseProfil = 0;
+							ProfilType = 0;
 							EInvUnit = "";
 							SqlCommand cmdEInvoiceS = GenericDataAccess.SqlCreateCommand(P_ConnStr);
 							cmdEInvoiceS.CommandText = "Select top 1 EInvoice,Isnull(ProfilType,0) as ProfilType From Accounting Where Code=@Code";
@@ -550,7 +548,7 @@ namespace JallaVo
 								{
 									newInvoiceNo = Get_EInvoiceNo(cmdEInvoiceS, 0, 1, (string)resLinesSelling[iEg]["Company"], (DateTime)resLinesSelling[iEg]["FicheDate"]);
 									eInvoice = 1;
-									RecourseProfil = (int)dtEInvoiceS.Rows[0]["ProfilType"];
+									ProfilType = (int)dtEInvoiceS.Rows[0]["ProfilType"];
 									cmdEInvoiceS.CommandText = "Select Top 1 Unit From EInvUnitType Where DefaultUnit=1";
 									DataTable dtEinvUnitS = GenericDataAccess.ExecuteSelectCommand(cmdEInvoiceS);
 									if (dtEinvUnitS.Rows.Count > 0)
@@ -567,25 +565,25 @@ namespace JallaVo
 							{
 								if ((int)V_DataRow_Paramaters["TransferDocBType"] == 0)
 								{
-									OwnerMasterTransId = do_Insert_CurrentOwner(newconn, mytrans, (DateTime)resLinesSelling[iEg]["FicheDate"], 1, newInvoiceNo, (string)resLinesSelling[iEg]["AccCode"], FicheCode, OwnerCode, "RenlatorAgency", "", 0, (decimal)resLinesSelling[iEg]["Debit"] + (decimal)resLinesSelling[iEg]["Credit"], DateTime.Now.Date, V_UserCode, "", (string)V_DataRow_Paramaters["AuthSCode"], (string)resLinesSelling[iEg]["Company"], OwnerEntegTransId, "", DateTime.Now.Date, "", "A", 0, "", 0, "0", (decimal)resLinesSelling[iEg]["DebitCurr"] + (decimal)resLinesSelling[iEg]["CreditCurr"], (string)resLinesSelling[iEg]["Currency"], eInvoice, RecourseProfil, SubeKodu, SevkTarihi); //Sale Invoice Generation
+									CurrentOwnerId = do_Insert_CurrentOwner(newconn, mytrans, (DateTime)resLinesSelling[iEg]["FicheDate"], 1, newInvoiceNo, (string)resLinesSelling[iEg]["AccCode"], FicheCode, OwnerCode, "RenlatorAgency", "", 0, (decimal)resLinesSelling[iEg]["Debit"] + (decimal)resLinesSelling[iEg]["Credit"], DateTime.Now.Date, V_UserCode, "", (string)V_DataRow_Paramaters["AuthSCode"], (string)resLinesSelling[iEg]["Company"], SaleOwnerId, "", DateTime.Now.Date, "", "A", 0, "", 0, "0", (decimal)resLinesSelling[iEg]["DebitCurr"] + (decimal)resLinesSelling[iEg]["CreditCurr"], (string)resLinesSelling[iEg]["Currency"], eInvoice, ProfilType, OwDocumentTypeCode, OwDocumentDate); //Sale Invoice Generation
 								}
 							}
 							if ((int)V_DataRow_Paramaters["TransferDocBType"] == 0)
 							{
-								CurrDecRate = (int)resLinesSelling[iEg]["OrderNo"];
+								ActionType = (int)resLinesSelling[iEg]["OrderNo"];
 								EformType = 1;
 							}
 							if ((int)resLinesSelling[iEg]["OrderNo"] == 0)
 							{
-								LocalDecRate = 1;
-								CRate = (decimal)resLinesSelling[iEg]["Debit"] + (decimal)resLinesSelling[iEg]["Credit"];
-								CurrRate = (decimal)resLinesSelling[iEg]["DebitCurr"] + (decimal)resLinesSelling[iEg]["CreditCurr"];
+								Quantity = 1;
+								UnitPrice = (decimal)resLinesSelling[iEg]["Debit"] + (decimal)resLinesSelling[iEg]["Credit"];
+								CurrUnitPrice = (decimal)resLinesSelling[iEg]["DebitCurr"] + (decimal)resLinesSelling[iEg]["CreditCurr"];
 							}
 							else
 							{
-								LocalDecRate = 0;
-								CRate = 0;
-								CurrRate = 0;
+								Quantity = 0;
+								UnitPrice = 0;
+								CurrUnitPrice = 0;
 							}
 							if ((int)V_DataRow_Paramaters["UseRegion"] == 0)
 							{
@@ -646,110 +644,110 @@ namespace JallaVo
 										break;
 								}
 							}
-							accTransId = do_Insert_AccountingTrans(newconn, mytrans, OwnerEntegTransId, 0, htlRemarckSelAcc, "", (decimal)resLinesSelling[iEg]["Debit"]
+							accTransId = do_Insert_AccountingTrans(newconn, mytrans, SaleOwnerId, 0, htlRemarckSelAcc, "", (decimal)resLinesSelling[iEg]["Debit"]
 																		, (decimal)resLinesSelling[iEg]["Credit"], (string)resLinesSelling[iEg]["Currency"], (decimal)resLinesSelling[iEg]["Rate"]
 																		, (decimal)resLinesSelling[iEg]["DebitCurr"], (decimal)resLinesSelling[iEg]["CreditCurr"], (string)resLinesSelling[iEg]["InvoiceNo"]
 																		, EformType, Code1Value, Code2Value, Region, Code4Value, Code5Value, Code6Value, Code7Value
-																		, "", (string)resLinesSelling[iEg]["Code9"], "RenlatorAgency", 0, (decimal)(int)resLinesSelling[iEg]["Code12"], 0, (int)resLinesSelling[iEg]["CostCenter"], 0
-																		, (string)resLinesSelling[iEg]["Company"], C3AssetBlockDate, "", (string)resLinesSelling[iEg]["AccCode"]
-																		, (string)V_DataRow_Paramaters["AuthSCode"], LocalDecRate, CRate, (int)resLinesSelling[iEg]["VatRatio"]
-																		, 0, 0, CurrRate, CurrencyRatio, CVatLocal, CVatCurr
-																		, 0, CurrDecRate, OwnerMasterTransId, (int)resLinesSelling[iEg]["FormType"], 0, "", 0, (DateTime)resLinesSelling[iEg]["FicheDate"], 0, 0
-																		, 0, (DateTime)resLinesSelling[iEg]["CInDate"], (DateTime)resLinesSelling[iEg]["COutDate"], "A", EInvUnit, coreDetails, FinIslemRefNo, SubeKodu, SevkTarihi); //Transfered Accounting Transid
+																		, "", (string)resLinesSelling[iEg]["Code9"], "RenlatorAgency", 0, (int)resLinesSelling[iEg]["Code12"], 0, (int)resLinesSelling[iEg]["CostCenter"], 0
+																		, (string)resLinesSelling[iEg]["Company"], DeleteDate, "", (string)resLinesSelling[iEg]["AccCode"]
+																		, (string)V_DataRow_Paramaters["AuthSCode"], Quantity, UnitPrice, (int)resLinesSelling[iEg]["VatRatio"]
+																		, 0, 0, CurrUnitPrice, VatInc, CVatLocal, CVatCurr
+																		, 0, ActionType, CurrentOwnerId, (int)resLinesSelling[iEg]["FormType"], 0, "", 0, (DateTime)resLinesSelling[iEg]["FicheDate"], 0, 0
+																		, 0, (DateTime)resLinesSelling[iEg]["CInDate"], (DateTime)resLinesSelling[iEg]["COutDate"], "A", EInvUnit, OwPayType, OwDocument, OwDocumentTypeCode, OwDocumentDate); //Transfered Accounting Transid
 							resLinesSelling[iEg]["AccTransId"] = accTransId;
 						}
 						getidCommandupdSale.Transaction = mytrans;
 						getidCommandupdSale.ExecuteNonQuery();
 					}
 					//Recalculation For Card
-					string payType = "0";
+					string formType = "0";
 					string docType = "0";
 					string doc = "";
 					string docCode = "0";
-					string payType2 = "0";
+					string payType = "0";
 					string docNo = "";
 					DateTime DocDate = new DateTime(1900, 1, 1);
-					if (OwnerEntegTransId > 0)
+					if (SaleOwnerId > 0)
 					{
 						cmd2.CommandText = "Select Top 1 Isnull(DocumentNo,'') as DocumentNo, Isnull(FormType,0) as FormType,DocumentType,Document,DocumentTypeCode,PayType,Isnull(DocumentDate,'01.01.1900') as DocumentDate from AccountingTrans Where AccOwnerId=@RecId ";
 						cmd2.Parameters.Clear();
-						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(OwnerEntegTransId);
+						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = SaleOwnerId;
 						DataTable dtPay = GenericDataAccess.ExecuteSelectCommandTransection(cmd2);
 						if (dtPay.Rows.Count > 0)
 						{
-							payType = Convert.ToString(dtPay.Rows[0]["FormType"]).Trim();
+							formType = Convert.ToString(dtPay.Rows[0]["FormType"]).Trim();
 							docType = Convert.ToString(dtPay.Rows[0]["DocumentType"]).Trim();
 							doc = Convert.ToString(dtPay.Rows[0]["Document"]).Trim();
 							docCode = Convert.ToString(dtPay.Rows[0]["DocumentTypeCode"]).Trim();
-							payType2 = Convert.ToString(dtPay.Rows[0]["PayType"]).Trim();
+							payType = Convert.ToString(dtPay.Rows[0]["PayType"]).Trim();
 							DocDate = Convert.ToDateTime(dtPay.Rows[0]["DocumentDate"]);
 							docNo = Convert.ToString(dtPay.Rows[0]["DocumentNo"]).Trim();
 						}
 						cmd2.CommandText = "Update AccountingOwner Set Total =(select Sum(Debit) from AccountingTrans with (nolock)  Where AccOwnerId=@RecId)  ,OwFormType=@OwFormType ,OwDocumentType=@OwDocumentType ,OwDocument=@OwDocument ,OwDocumentTypeCode=@OwDocumentTypeCode ,OwPayType=@OwPayType ,OwDocumentDate=@DocumentDate  ,DocumentNo =@DocumentNo Where RecId=@RecId";
 						cmd2.Parameters.Clear();
-						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(OwnerEntegTransId);
+						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = SaleOwnerId;
 						cmd2.Parameters.Add("DocumentDate", SqlDbType.DateTime).Value = DocDate;
-						cmd2.Parameters.Add("OwFormType", SqlDbType.VarChar).Value = payType;
+						cmd2.Parameters.Add("OwFormType", SqlDbType.VarChar).Value = formType;
 						cmd2.Parameters.Add("OwDocumentType", SqlDbType.VarChar).Value = docType;
 						cmd2.Parameters.Add("OwDocument", SqlDbType.VarChar).Value = doc;
 						cmd2.Parameters.Add("OwDocumentTypeCode", SqlDbType.VarChar).Value = docCode;
-						cmd2.Parameters.Add("OwPayType", SqlDbType.VarChar).Value = payType2;
+						cmd2.Parameters.Add("OwPayType", SqlDbType.VarChar).Value = payType;
 						cmd2.Parameters.Add("DocumentNo", SqlDbType.VarChar).Value = docNo;
 						cmd2.ExecuteNonQuery();
 					}
-					if (intVatId > 0)
+					if (AccOwnerId > 0)
 					{
 						cmd2.CommandText = "Select Top 1 Isnull(DocumentNo,'') as DocumentNo, Isnull(FormType,0) as FormType,DocumentType,Document,DocumentTypeCode,PayType,Isnull(DocumentDate,'01.01.1900') as DocumentDate from AccountingTrans Where AccOwnerId=@RecId ";
 						cmd2.Parameters.Clear();
-						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(intVatId);
+						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = AccOwnerId;
 						DataTable dtPay = GenericDataAccess.ExecuteSelectCommandTransection(cmd2);
 						if (dtPay.Rows.Count > 0)
 						{
-							payType = Convert.ToString(dtPay.Rows[0]["FormType"]).Trim();
+							formType = Convert.ToString(dtPay.Rows[0]["FormType"]).Trim();
 							docType = Convert.ToString(dtPay.Rows[0]["DocumentType"]).Trim();
 							doc = Convert.ToString(dtPay.Rows[0]["Document"]).Trim();
 							docCode = Convert.ToString(dtPay.Rows[0]["DocumentTypeCode"]).Trim();
-							payType2 = Convert.ToString(dtPay.Rows[0]["PayType"]).Trim();
+							payType = Convert.ToString(dtPay.Rows[0]["PayType"]).Trim();
 							DocDate = Convert.ToDateTime(dtPay.Rows[0]["DocumentDate"]);
 							docNo = Convert.ToString(dtPay.Rows[0]["DocumentNo"]).Trim();
 						}
 						cmd2.CommandText = "Update AccountingOwner Set Total =(select Sum(Debit) from AccountingTrans with (nolock)  Where AccOwnerId=@RecId)  ,OwFormType=@OwFormType ,OwDocumentType=@OwDocumentType ,OwDocument=@OwDocument ,OwDocumentTypeCode=@OwDocumentTypeCode ,OwPayType=@OwPayType ,OwDocumentDate=@DocumentDate  ,DocumentNo =@DocumentNo Where RecId=@RecId";
 						cmd2.Parameters.Clear();
-						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(intVatId);
+						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = AccOwnerId;
 						cmd2.Parameters.Add("DocumentDate", SqlDbType.DateTime).Value = DocDate;
-						cmd2.Parameters.Add("OwFormType", SqlDbType.VarChar).Value = payType;
+						cmd2.Parameters.Add("OwFormType", SqlDbType.VarChar).Value = formType;
 						cmd2.Parameters.Add("OwDocumentType", SqlDbType.VarChar).Value = docType;
 						cmd2.Parameters.Add("OwDocument", SqlDbType.VarChar).Value = doc;
 						cmd2.Parameters.Add("OwDocumentTypeCode", SqlDbType.VarChar).Value = docCode;
-						cmd2.Parameters.Add("OwPayType", SqlDbType.VarChar).Value = payType2;
+						cmd2.Parameters.Add("OwPayType", SqlDbType.VarChar).Value = payType;
 						cmd2.Parameters.Add("DocumentNo", SqlDbType.VarChar).Value = docNo;
 						cmd2.ExecuteNonQuery();
 					}
-					if (OwnerVirTrnasId > 0)
+					if (VirementOwnerId > 0)
 					{
 						cmd2.CommandText = "Select Top 1 Isnull(DocumentNo,'') as DocumentNo, Isnull(FormType,0) as FormType,DocumentType,Document,DocumentTypeCode,PayType,Isnull(DocumentDate,'01.01.1900') as DocumentDate from AccountingTrans Where AccOwnerId=@RecId ";
 						cmd2.Parameters.Clear();
-						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(OwnerVirTrnasId);
+						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = VirementOwnerId;
 						DataTable dtPay = GenericDataAccess.ExecuteSelectCommandTransection(cmd2);
 						if (dtPay.Rows.Count > 0)
 						{
-							payType = Convert.ToString(dtPay.Rows[0]["FormType"]).Trim();
+							formType = Convert.ToString(dtPay.Rows[0]["FormType"]).Trim();
 							docType = Convert.ToString(dtPay.Rows[0]["DocumentType"]).Trim();
 							doc = Convert.ToString(dtPay.Rows[0]["Document"]).Trim();
 							docCode = Convert.ToString(dtPay.Rows[0]["DocumentTypeCode"]).Trim();
-							payType2 = Convert.ToString(dtPay.Rows[0]["PayType"]).Trim();
+							payType = Convert.ToString(dtPay.Rows[0]["PayType"]).Trim();
 							DocDate = Convert.ToDateTime(dtPay.Rows[0]["DocumentDate"]);
 							docNo = Convert.ToString(dtPay.Rows[0]["DocumentNo"]).Trim();
 						}
 						cmd2.CommandText = "Update AccountingOwner Set Total =(select Sum(Debit) from AccountingTrans with (nolock)  Where AccOwnerId=@RecId)  ,OwFormType=@OwFormType ,OwDocumentType=@OwDocumentType ,OwDocument=@OwDocument ,OwDocumentTypeCode=@OwDocumentTypeCode ,OwPayType=@OwPayType ,OwDocumentDate=@DocumentDate  ,DocumentNo =@DocumentNo Where RecId=@RecId";
 						cmd2.Parameters.Clear();
-						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = Convert.ToInt32(OwnerVirTrnasId);
+						cmd2.Parameters.Add("RecId", SqlDbType.Int).Value = VirementOwnerId;
 						cmd2.Parameters.Add("DocumentDate", SqlDbType.DateTime).Value = DocDate;
-						cmd2.Parameters.Add("OwFormType", SqlDbType.VarChar).Value = payType;
+						cmd2.Parameters.Add("OwFormType", SqlDbType.VarChar).Value = formType;
 						cmd2.Parameters.Add("OwDocumentType", SqlDbType.VarChar).Value = docType;
 						cmd2.Parameters.Add("OwDocument", SqlDbType.VarChar).Value = doc;
 						cmd2.Parameters.Add("OwDocumentTypeCode", SqlDbType.VarChar).Value = docCode;
-						cmd2.Parameters.Add("OwPayType", SqlDbType.VarChar).Value = payType2;
+						cmd2.Parameters.Add("OwPayType", SqlDbType.VarChar).Value = payType;
 						cmd2.Parameters.Add("DocumentNo", SqlDbType.VarChar).Value = docNo;
 						cmd2.ExecuteNonQuery();
 					}
@@ -790,7 +788,7 @@ namespace JallaVo
 						}
 						sejcommand.CommandText = sejcommand.CommandText + ") ";
 						sejcommand.Parameters.Clear();
-						sejcommand.Parameters.Add("AccIntNo", SqlDbType.Int).Value = SejouraccOwnId;
+						sejcommand.Parameters.Add("AccIntNo", SqlDbType.Int).Value = FicheNo;
 						sejcommand.Parameters.Add("InvoiceNo", SqlDbType.VarChar).Value = result.InvoiceNo;
 						sejcommand.Parameters.Add("FatNo", SqlDbType.VarChar).Value = newInvoiceNo;
 						sejcommand.Parameters.Add("Hotel", SqlDbType.VarChar).Value = result.Hotel;
@@ -809,7 +807,7 @@ namespace JallaVo
 						}
 						sejcommand.CommandText = sejcommand.CommandText + ") ";
 						sejcommand.Parameters.Clear();
-						sejcommand.Parameters.Add("AccIntNo", SqlDbType.Int).Value = SejouraccOwnId;
+						sejcommand.Parameters.Add("AccIntNo", SqlDbType.Int).Value = FicheNo;
 						sejcommand.Parameters.Add("InvoiceNo", SqlDbType.VarChar).Value = result.InvoiceNo;
 						sejcommand.Parameters.Add("FatNo", SqlDbType.VarChar).Value = newInvoiceNo;
 						sejcommand.Parameters.Add("Hotel", SqlDbType.VarChar).Value = result.Hotel;
@@ -884,7 +882,7 @@ namespace JallaVo
 															, (decimal)row["Credit"], (string)row["Currency"], curCRate
 															, (decimal)row["DebitCurr"], (decimal)row["CreditCurr"], (string)row["InvoiceNo"]
 															, 0, "", "", Convert.ToString(row["Code3"]), "", "", "", ""
-															, "", (string)row["Code9"], "RenlatorAgency", 0, (decimal)(int)row["Code12"], 0, (int)row["CostCenter"], 0
+															, "", (string)row["Code9"], "RenlatorAgency", 0, (int)row["Code12"], 0, (int)row["CostCenter"], 0
 															, (string)row["Company"], null, "", (string)row["AccCode"]
 															, (string)V_DataRow_Paramaters["AuthBCode"], 0, 0, (int)row["VatRatio"]
 															, 0, 0, 0, 1, 0, 0
