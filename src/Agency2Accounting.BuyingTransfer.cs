@@ -148,7 +148,6 @@ namespace JallaVo
 				mytrans = newconn.BeginTransaction(IsolationLevel.ReadCommitted);
 				try
 				{
-					//New SejourFiche Should be build here
 					getidCommand.Transaction = mytrans;
 					FicheNo = Convert.ToInt32(getidCommand.ExecuteScalar());
 					getidCommandupd.Transaction = mytrans;
@@ -264,7 +263,6 @@ namespace JallaVo
 					DateTime OwDocumentDate = new DateTime(1900, 1, 1);
 					OwDocumentTypeCode = "2";
 					OwDocumentDate = result.InvoiceDate;
-					//AccountingTrans will come here
 					int ii = 0;
 					for (ii = 0; ii < resLinesBuying.Length; ii++)
 					{
@@ -477,7 +475,6 @@ namespace JallaVo
 																		, 0, (DateTime)resLinesBuying[ii]["CInDate"], (DateTime)resLinesBuying[ii]["COutDate"], "A", EInvUnit, OwPayType, OwDocument, OwDocumentTypeCode, OwDocumentDate); //Transfered Accounting Transid
 							resLinesBuying[ii]["AccTransId"] = accTransId;
 					}
-					//When it is closed for master business
 					if ((int)V_DataRow_Paramaters["BuyToSaleTransfer"] == 1 && V_DataTable_NotTransfered.Rows.Count > 0 && Convert.ToDecimal(result.LocalAmount) > 0)
 					{
 						if ((int)V_DataRow_Paramaters["TransferDocBType"] == 0)
