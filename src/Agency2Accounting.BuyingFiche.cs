@@ -7,8 +7,8 @@ namespace JallaVo
 {
     public static partial class Agency2Accounting
     {
-        #region Satış Faturaları
-        #region Satış Fatura Çalışması
+        #region Alış Faturaları
+        #region Alış Fatura Çalışması
 
         private static string do_SejourBuying()
         {
@@ -167,7 +167,7 @@ namespace JallaVo
             int RowId = 0;
             int OrderNo = 0;
 
-            string Myear = P_V_Company;
+            string Company = P_V_Company;
             DateTime dt_date = System.DateTime.Now.Date;
             string AccCode = "";
             string AccName = "";
@@ -242,15 +242,15 @@ namespace JallaVo
 
 
 
-                RemVatCurr = Convert.ToDecimal(dRowq["LocalAmount"]) / (Convert.ToDecimal(VatRatio) / 100 + 1);
-                RemVatCurr = Convert.ToDecimal(dRowq["LocalAmount"]) - RemVatCurr;
+                RemVatTL = Convert.ToDecimal(dRowq["LocalAmount"]) / (Convert.ToDecimal(VatRatio) / 100 + 1);
+                RemVatTL = Convert.ToDecimal(dRowq["LocalAmount"]) - RemVatTL;
                 if (V_CurrCalcType == 0)
                 {
-                    RemVatTL = RemVatCurr / Rate;
+                    RemVatCurr = RemVatTL / Rate;
                 }
                 else
                 {
-                    RemVatTL = RemVatCurr * Rate;
+                    RemVatCurr = RemVatTL * Rate;
                 }
 
                 dt_date = (DateTime)dRowq["InvoiceDate"];
@@ -379,7 +379,7 @@ namespace JallaVo
 
                 RowId = 2;
                 OrderNo = 2;
-                do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Myear, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, RemVatCurr, RemVatTL, CVBT, Region, Style, CostCenter, 0, AmountEb, LocalAmountEb, EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 1, Grup, Grup1, Convert.ToString(dRowq["AksEarly"]), Region, Convert.IsDBNull(dRowq["Yet"]) ? 0 : Convert.ToInt32(dRowq["Yet"]), Convert.ToInt32(dRowq["Type"]), OrderNo, Convert.ToDecimal(dRowq["Paypercent"]));
+                do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, RemVatTL, RemVatCurr, CVBT, Region, Style, CostCenter, 0, AmountEb, LocalAmountEb, EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 1, Grup, Grup1, Convert.ToString(dRowq["AksEarly"]), Region, Convert.IsDBNull(dRowq["Yet"]) ? 0 : Convert.ToInt32(dRowq["Yet"]), Convert.ToInt32(dRowq["Type"]), OrderNo, Convert.ToDecimal(dRowq["Paypercent"]));
 
 
             }
@@ -647,7 +647,7 @@ namespace JallaVo
                 RowId = 0;
                 OrderNo = 1;
 
-                do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Myear, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 2, Grup, Convert.ToString(drAcc["Code3"]), "N", Region, 0, 0, OrderNo, AdvPercision);
+                do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 2, Grup, Convert.ToString(drAcc["Code3"]), "N", Region, 0, 0, OrderNo, AdvPercision);
                 if ((int)V_DataRow_Paramaters["ReturnVirement"] != 1 || (int)drAcc["Return"] != 1)
                 {
 
@@ -736,7 +736,7 @@ namespace JallaVo
 
                         RowId = 1;
                         OrderNo = 0;
-                        do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Myear, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, 0, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 3, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                        do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, 0, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 3, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                     }
                 }
 
@@ -961,7 +961,7 @@ namespace JallaVo
                                 }
                                 if (CreditCurr > 0 || DebitCurr > 0)
                                 {
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Myear, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 4, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 4, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                                     CVBT = 0;
                                     AccCode = "";
                                     AccName = "";
@@ -1034,7 +1034,7 @@ namespace JallaVo
                                     }
 
                                     RowId = 1;
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Myear, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, (decimal)drAcc["AmountEb"], (decimal)drAcc["LocalAmountEb"], EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 5, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, (decimal)drAcc["AmountEb"], (decimal)drAcc["LocalAmountEb"], EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 5, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                                 }
                                 else
                                 {
@@ -1265,7 +1265,7 @@ namespace JallaVo
                                 }
                                 if (CreditCurr > 0 || DebitCurr > 0)
                                 {
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Myear, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 6, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 6, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                                     CVBT = 0;
                                     AccCode = "";
                                     AccName = "";
@@ -1344,7 +1344,7 @@ namespace JallaVo
 
                                     RowId = 1;
                                     OrderNo = 0;
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, 3, Myear, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, (decimal)drAcc["AmountEb"], (decimal)drAcc["LocalAmountEb"], EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 7, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, 3, Company, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, (decimal)drAcc["AmountEb"], (decimal)drAcc["LocalAmountEb"], EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 7, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                                 }
                                 else
                                 {
@@ -1493,7 +1493,7 @@ namespace JallaVo
 
 
                     decimal iDebit = 0;
-                    int iCode1 = 0;
+                    int iCode12 = 0;
                     decimal iCredit = 0;
                     decimal iDebitCurr = 0;
                     decimal iCreditCurr = 0;
@@ -1505,7 +1505,7 @@ namespace JallaVo
                     {
                         for (int i = 0; i < lotel.Length; i++)
                         {
-                            iCode1 += Convert.ToInt32(lotel[i]["Code12"]);
+                            iCode12 += Convert.ToInt32(lotel[i]["Code12"]);
                             iDebit = iDebit + Convert.ToDecimal(lotel[i]["Debit"]);
                             iCredit = iCredit + Convert.ToDecimal(lotel[i]["Credit"]);
                             iDebitCurr = iDebitCurr + Convert.ToDecimal(lotel[i]["DebitCurr"]);
@@ -1537,7 +1537,7 @@ namespace JallaVo
                         lotel[0]["Vat"] = iVatTL;
                         lotel[0]["VatCurr"] = iVatCurr;
 
-                        lotel[0]["Code12"] = iCode1;
+                        lotel[0]["Code12"] = iCode12;
                         for (int i = 1; i < lotel.Length; i++)
                         {
                             AccFiche.Rows.Remove(lotel[i]);
@@ -1582,7 +1582,7 @@ namespace JallaVo
 
 
                     decimal iDebit = 0;
-                    int iCode1 = 0;
+                    int iCode12 = 0;
                     decimal iCredit = 0;
                     decimal iDebitCurr = 0;
                     decimal iCreditCurr = 0;
@@ -1594,7 +1594,7 @@ namespace JallaVo
                     {
                         for (int i = 0; i < lotel.Length; i++)
                         {
-                            iCode1 += Convert.ToInt32(lotel[i]["Code12"]);
+                            iCode12 += Convert.ToInt32(lotel[i]["Code12"]);
                             iDebit = iDebit + Convert.ToDecimal(lotel[i]["Debit"]);
                             iCredit = iCredit + Convert.ToDecimal(lotel[i]["Credit"]);
                             iDebitCurr = iDebitCurr + Convert.ToDecimal(lotel[i]["DebitCurr"]);
@@ -1626,7 +1626,7 @@ namespace JallaVo
                         lotel[0]["Vat"] = iVatTL;
                         lotel[0]["VatCurr"] = iVatCurr;
 
-                        lotel[0]["Code12"] = iCode1;
+                        lotel[0]["Code12"] = iCode12;
                         for (int i = 1; i < lotel.Length; i++)
                         {
                             AccFiche.Rows.Remove(lotel[i]);
