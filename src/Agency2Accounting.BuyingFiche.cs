@@ -936,25 +936,25 @@ namespace JallaVo
                                     }
 
                                 }
-                                if (Convert.ToDecimal(balanceSis) < Convert.ToDecimal(CreditCurr) + Convert.ToDecimal(DebitCurr) + balance)
+                                if (balanceSis < CreditCurr + DebitCurr + balance)
                                 {
 
                                     if (!ErrLog.Contains(AccCode + " Eksik Virman Yapılacak"))
                                     {
-                                        if (Convert.ToDecimal(balanceSis) > 0)
+                                        if (balanceSis > 0)
                                         {
                                             ErrLog += AccCode + " Eksik Virman Yapılacak";
                                             ErrLog += System.Environment.NewLine;
                                         }
                                     }
-                                    if (Convert.ToDecimal(CreditCurr) > 0)
+                                    if (CreditCurr > 0)
                                     {
-                                        CreditCurr = Convert.ToDecimal(balanceSis) - Convert.ToDecimal(balance);
+                                        CreditCurr = balanceSis - balance;
                                         Credit = CreditCurr * Rate;
                                     }
-                                    if (Convert.ToDecimal(DebitCurr) > 0)
+                                    if (DebitCurr > 0)
                                     {
-                                        DebitCurr = Convert.ToDecimal(balanceSis) - Convert.ToDecimal(balance);
+                                        DebitCurr = balanceSis - balance;
                                         Debit = DebitCurr * Rate;
                                     }
 
@@ -1240,25 +1240,25 @@ namespace JallaVo
                                     }
 
                                 }
-                                if (Convert.ToDecimal(balanceSis) < Convert.ToDecimal(CreditCurr) + Convert.ToDecimal(DebitCurr) + balance)
+                                if (balanceSis < CreditCurr + DebitCurr + balance)
                                 {
 
                                     if (!ErrLog.Contains(AccCode + " Eksik Virman Yapılacak"))
                                     {
-                                        if (Convert.ToDecimal(balanceSis) > 0)
+                                        if (balanceSis > 0)
                                         {
                                             ErrLog += AccCode + " Eksik Virman Yapılacak";
                                             ErrLog += System.Environment.NewLine;
                                         }
                                     }
-                                    if (Convert.ToDecimal(CreditCurr) > 0)
+                                    if (CreditCurr > 0)
                                     {
-                                        CreditCurr = Convert.ToDecimal(balanceSis) - Convert.ToDecimal(balance);
+                                        CreditCurr = balanceSis - balance;
                                         Credit = CreditCurr * Rate;
                                     }
-                                    if (Convert.ToDecimal(DebitCurr) > 0)
+                                    if (DebitCurr > 0)
                                     {
-                                        DebitCurr = Convert.ToDecimal(balanceSis) - Convert.ToDecimal(balance);
+                                        DebitCurr = balanceSis - balance;
                                         Debit = DebitCurr * Rate;
                                     }
 
