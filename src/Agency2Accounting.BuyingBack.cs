@@ -42,10 +42,10 @@ namespace JallaVo
             SelInvCommand.Transaction = AccTransaction;
             SelInvCommand.CommandText = "Select * From AccountingOwner Where Voucher = @Voucher and DocumentNo=@DocumentNo and Isnull(Deleted,0)=0";
 
-            SqlCommand Selintver = AccConnection.CreateCommand();
-            Selintver.Connection = AccConnection;
-            Selintver.Transaction = AccTransaction;
-            Selintver.CommandText = "Select * From AccountingOwner Where SourceId = @SourceId";
+            SqlCommand SelSaleCommand = AccConnection.CreateCommand();
+            SelSaleCommand.Connection = AccConnection;
+            SelSaleCommand.Transaction = AccTransaction;
+            SelSaleCommand.CommandText = "Select * From AccountingOwner Where SourceId = @SourceId";
 
             SqlCommand ProcessCommandlock = AccConnection.CreateCommand();
             ProcessCommandlock.Connection = AccConnection;
@@ -64,9 +64,9 @@ namespace JallaVo
             SelTransCommand.Connection = AccConnection;
             SelTransCommand.Transaction = AccTransaction;
 
-            SqlCommand UpdateAccCommand = AccConnection.CreateCommand();
-            UpdateAccCommand.Connection = AccConnection;
-            UpdateAccCommand.Transaction = AccTransaction;
+            SqlCommand CurrentOwnerCommand = AccConnection.CreateCommand();
+            CurrentOwnerCommand.Connection = AccConnection;
+            CurrentOwnerCommand.Transaction = AccTransaction;
             SelTransCommand.CommandText = "Select top 1 RecId  From AccountingTrans Where Code10 <> 'RenlatorAgency' And AccOwnerId=@AccOwnerId ";
 
             if (DeletedProcesType == 1)
@@ -78,7 +78,7 @@ namespace JallaVo
                     ProcessCommand.CommandText = "Delete From AccountingTrans Where Code10 ='RenlatorAgency' And AccOwnerId=( Select top 1 RecId From AccountingOwner with (nolock)  Where IntVirementId=@AccOwnerId  and IntVirementId >0 ) ";
                 }
                 ProcessCommand1.CommandText = "Delete From AccountingTrans Where Code10 ='RenlatorAgency' And AccOwnerId=@AccOwnerId ";
-                UpdateAccCommand.CommandText = "Delete From CurrentOwner Where (Code3 ='RenlatorAgency' or Code3 ='RenlatorAgencyS') And AccountingOwnerId = @AccountingOwnerId";
+                CurrentOwnerCommand.CommandText = "Delete From CurrentOwner Where (Code3 ='RenlatorAgency' or Code3 ='RenlatorAgencyS') And AccountingOwnerId = @AccountingOwnerId";
             }
             else
             {
@@ -89,11 +89,11 @@ namespace JallaVo
                     ProcessCommand.CommandText = "Update AccountingTrans Set Deleted =1 ,DeleteDate=@DeleteDate,DeleteUser=@DeleteUser,DeleteRemark=@DeleteRemark  Where Code10 ='RenlatorAgency' And AccOwnerId= ( Select top 1 RecId From AccountingOwner with (nolock)  Where IntVirementId=@AccOwnerId  and IntVirementId >0 ) ";
                 }
                 ProcessCommand1.CommandText = "Update AccountingTrans Set Deleted =1 ,DeleteDate=@DeleteDate,DeleteUser=@DeleteUser,DeleteRemark=@DeleteRemark  Where Code10 ='RenlatorAgency' And AccOwnerId=@AccOwnerId ";
-                UpdateAccCommand.CommandText = "Update CurrentOwner Set Deleted =1 ,DeleteDate=@DeleteDate,DeleteUser=@DeleteUser,DeleteRemark=@DeleteRemark  Where (Code3 ='RenlatorAgency' or Code3 ='RenlatorAgencyS') And AccountingOwnerId=@AccountingOwnerId ";
+                CurrentOwnerCommand.CommandText = "Update CurrentOwner Set Deleted =1 ,DeleteDate=@DeleteDate,DeleteUser=@DeleteUser,DeleteRemark=@DeleteRemark  Where (Code3 ='RenlatorAgency' or Code3 ='RenlatorAgencyS') And AccountingOwnerId=@AccountingOwnerId ";
             }
 
             int AccountingOwnerId = 0;
-            int sourceId = 0;
+            int SaleOwnerId = 0;
             DataTable dt1 = null;
             DataTable dt2 = null;
             try
@@ -167,9 +167,9 @@ namespace JallaVo
                                 ProcessCommand1.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = AccountingOwnerId;
                                 ProcessCommand1.ExecuteNonQuery();
 
-                                UpdateAccCommand.Parameters.Clear();
-                                UpdateAccCommand.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = AccountingOwnerId;
-                                UpdateAccCommand.ExecuteNonQuery();
+                                CurrentOwnerCommand.Parameters.Clear();
+                                CurrentOwnerCommand.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = AccountingOwnerId;
+                                CurrentOwnerCommand.ExecuteNonQuery();
 
                                 if (Eledger == 1)
                                 {
@@ -200,12 +200,12 @@ namespace JallaVo
                                 ProcessCommand1.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = AccountingOwnerId;
                                 ProcessCommand1.ExecuteNonQuery();
 
-                                UpdateAccCommand.Parameters.Clear();
-                                UpdateAccCommand.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value = DateTime.Now.Date;
-                                UpdateAccCommand.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
-                                UpdateAccCommand.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
-                                UpdateAccCommand.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = AccountingOwnerId;
-                                UpdateAccCommand.ExecuteNonQuery();
+                                CurrentOwnerCommand.Parameters.Clear();
+                                CurrentOwnerCommand.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value = DateTime.Now.Date;
+                                CurrentOwnerCommand.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
+                                CurrentOwnerCommand.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
+                                CurrentOwnerCommand.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = AccountingOwnerId;
+                                CurrentOwnerCommand.ExecuteNonQuery();
 
                                 if (Eledger == 1)
                                 {
@@ -227,16 +227,16 @@ namespace JallaVo
 
                             if (AccountingOwnerId != 0)
                             {
-                                Selintver.Parameters.Clear();
-                                Selintver.Parameters.Add("SourceId", SqlDbType.Int).Value = AccountingOwnerId;
-                                dt2 = GenericDataAccess.ExecuteSelectCommandTransection(Selintver);
+                                SelSaleCommand.Parameters.Clear();
+                                SelSaleCommand.Parameters.Add("SourceId", SqlDbType.Int).Value = AccountingOwnerId;
+                                dt2 = GenericDataAccess.ExecuteSelectCommandTransection(SelSaleCommand);
                                 if (dt2.Rows.Count > 0)
                                 {
                                     foreach (DataRow row2 in dt2.Rows)
                                     {
-                                        sourceId = (int)row2["RecId"];
+                                        SaleOwnerId = (int)row2["RecId"];
                                         SelTransCommand.Parameters.Clear();
-                                        SelTransCommand.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = sourceId;
+                                        SelTransCommand.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = SaleOwnerId;
                                         DataTable dt3 = GenericDataAccess.ExecuteSelectCommandTransection(SelTransCommand);
                                         if (DeletedProcesType == 1)
                                         {
@@ -244,16 +244,16 @@ namespace JallaVo
                                             {
 
                                                 AccCommand.Parameters.Clear();
-                                                AccCommand.Parameters.Add("RecId", SqlDbType.Int).Value = sourceId;
+                                                AccCommand.Parameters.Add("RecId", SqlDbType.Int).Value = SaleOwnerId;
                                                 AccCommand.ExecuteNonQuery();
                                             }
                                             ProcessCommand1.Parameters.Clear();
-                                            ProcessCommand1.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = sourceId;
+                                            ProcessCommand1.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = SaleOwnerId;
                                             ProcessCommand1.ExecuteNonQuery();
 
-                                            UpdateAccCommand.Parameters.Clear();
-                                            UpdateAccCommand.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = sourceId;
-                                            UpdateAccCommand.ExecuteNonQuery();
+                                            CurrentOwnerCommand.Parameters.Clear();
+                                            CurrentOwnerCommand.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = SaleOwnerId;
+                                            CurrentOwnerCommand.ExecuteNonQuery();
 
                                         }
                                         else
@@ -264,22 +264,22 @@ namespace JallaVo
                                                 AccCommand.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value = DateTime.Now.Date;
                                                 AccCommand.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
                                                 AccCommand.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
-                                                AccCommand.Parameters.Add("RecId", SqlDbType.Int).Value = sourceId;
+                                                AccCommand.Parameters.Add("RecId", SqlDbType.Int).Value = SaleOwnerId;
                                                 AccCommand.ExecuteNonQuery();
                                             }
                                             ProcessCommand1.Parameters.Clear();
                                             ProcessCommand1.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value = DateTime.Now.Date;
                                             ProcessCommand1.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
                                             ProcessCommand1.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
-                                            ProcessCommand1.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = sourceId;
+                                            ProcessCommand1.Parameters.Add("AccOwnerId", SqlDbType.Int).Value = SaleOwnerId;
                                             ProcessCommand1.ExecuteNonQuery();
 
-                                            UpdateAccCommand.Parameters.Clear();
-                                            UpdateAccCommand.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value = DateTime.Now.Date;
-                                            UpdateAccCommand.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
-                                            UpdateAccCommand.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
-                                            UpdateAccCommand.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = sourceId;
-                                            UpdateAccCommand.ExecuteNonQuery();
+                                            CurrentOwnerCommand.Parameters.Clear();
+                                            CurrentOwnerCommand.Parameters.Add("DeleteDate", SqlDbType.DateTime).Value = DateTime.Now.Date;
+                                            CurrentOwnerCommand.Parameters.Add("DeleteUser", SqlDbType.VarChar).Value = V_UserCode;
+                                            CurrentOwnerCommand.Parameters.Add("DeleteRemark", SqlDbType.VarChar).Value = "Integration Back";
+                                            CurrentOwnerCommand.Parameters.Add("AccountingOwnerId", SqlDbType.Int).Value = SaleOwnerId;
+                                            CurrentOwnerCommand.ExecuteNonQuery();
                                         }
                                     }
                                 }
