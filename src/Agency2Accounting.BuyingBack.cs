@@ -294,17 +294,17 @@ namespace JallaVo
                     {
                         AgnCommand.CommandText = "Update InvoiceMatch set AccInt = 0 ,AccIntNo= 0 Where RecId In(Select InvoiceMatch.RecId From InvoiceMatch  Left Outer Join InvoiceCalcControl on InvoiceCalcControl.RecId=InvoiceMatch.InvoiceControlId  left outer join ReservationDetail on InvoiceCalcCOntrol.ResDetailId = ReservationDetail.RecId  Left outer Join Hotel on Case When  ReservationDetail.BuyInvoiceHotel = 1 then ReservationDetail.BuyHotelId else ReservationDetail.HotelId end =Hotel.RecId  Where  InvoiceMatch.InvoiceNo = @InvoiceNo and InvoiceMatch.InvoiceDate=@InvoiceDate and InvoiceCalcControl.Lock =1) ";
                         AgnCommand.Parameters.Clear();
-                        AgnCommand.Parameters.Add("InvoiceNo", SqlDbType.VarChar).Value = (string)res.InvoiceNo;
-                        AgnCommand.Parameters.Add("InvoiceDate", SqlDbType.DateTime).Value = (DateTime)res.InvoiceDate;
+                        AgnCommand.Parameters.Add("InvoiceNo", SqlDbType.VarChar).Value = res.InvoiceNo;
+                        AgnCommand.Parameters.Add("InvoiceDate", SqlDbType.DateTime).Value = res.InvoiceDate;
                         AgnCommand.ExecuteNonQuery();
                     }
                     else
                     {
                         AgnCommand.CommandText = "Update InvoiceMatch set AccInt = 0 ,AccIntNo= 0 Where RecId In(Select InvoiceMatch.RecId From InvoiceMatch  Left Outer Join InvoiceCalcControl on InvoiceCalcControl.RecId=InvoiceMatch.InvoiceControlId  left outer join ReservationDetail on InvoiceCalcCOntrol.ResDetailId = ReservationDetail.RecId  Left outer Join Hotel on Case When  ReservationDetail.BuyInvoiceHotel = 1 then ReservationDetail.BuyHotelId else ReservationDetail.HotelId end =Hotel.RecId  Where  InvoiceMatch.InvoiceNo = @InvoiceNo and InvoiceMatch.InvoiceDate=@InvoiceDate and Hotel.HotelCode=@Hotel  and InvoiceCalcControl.Lock =1) ";
                         AgnCommand.Parameters.Clear();
-                        AgnCommand.Parameters.Add("InvoiceNo", SqlDbType.VarChar).Value = (string)res.InvoiceNo;
-                        AgnCommand.Parameters.Add("Hotel", SqlDbType.VarChar).Value = (string)res.Hotel;
-                        AgnCommand.Parameters.Add("InvoiceDate", SqlDbType.DateTime).Value = (DateTime)res.InvoiceDate;
+                        AgnCommand.Parameters.Add("InvoiceNo", SqlDbType.VarChar).Value = res.InvoiceNo;
+                        AgnCommand.Parameters.Add("Hotel", SqlDbType.VarChar).Value = res.Hotel;
+                        AgnCommand.Parameters.Add("InvoiceDate", SqlDbType.DateTime).Value = res.InvoiceDate;
                         AgnCommand.ExecuteNonQuery();
                     }
                 }
