@@ -213,7 +213,7 @@ namespace JallaVo
 
             foreach (DataRow dRowq in V_DataTable_NotTransfered.Rows)
             {
-                byte CVBT = 0;
+                byte ReturnFlag = 0;
                 AccCode = "";
                 AccName = "";
                 Explain = "";
@@ -279,7 +279,7 @@ namespace JallaVo
 
                 if (Credit < 0)
                 {
-                    CVBT = 1;
+                    ReturnFlag = 1;
                     Debit = Credit * -1;
                     Credit = 0;
                     DebitCurr = CreditCurr * -1;
@@ -341,7 +341,7 @@ namespace JallaVo
                     remarkadd = V_DataRow_Paramaters["RemarkTransfer"].ToString();
                 }
 
-                if (CVBT == 0)
+                if (ReturnFlag == 0)
                 {
                     if ((int)V_DataRow_Paramaters["RemarkAddFicheNo"] == 1)
                     {
@@ -379,7 +379,7 @@ namespace JallaVo
 
                 RowId = 2;
                 OrderNo = 2;
-                do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, RemVatTL, RemVatCurr, CVBT, Region, Style, CostCenter, 0, AmountEb, LocalAmountEb, EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 1, Grup, Grup1, Convert.ToString(dRowq["AksEarly"]), Region, Convert.IsDBNull(dRowq["Yet"]) ? 0 : Convert.ToInt32(dRowq["Yet"]), Convert.ToInt32(dRowq["Type"]), OrderNo, Convert.ToDecimal(dRowq["Paypercent"]));
+                do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, RemVatTL, RemVatCurr, ReturnFlag, Region, Style, CostCenter, 0, AmountEb, LocalAmountEb, EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 1, Grup, Grup1, Convert.ToString(dRowq["AksEarly"]), Region, Convert.IsDBNull(dRowq["Yet"]) ? 0 : Convert.ToInt32(dRowq["Yet"]), Convert.ToInt32(dRowq["Type"]), OrderNo, Convert.ToDecimal(dRowq["Paypercent"]));
 
 
             }
@@ -398,7 +398,7 @@ namespace JallaVo
                 RemCredit = 0;
                 dt_date = (DateTime)drAcc["FicheDate"];
 
-                byte CVBT = 0;
+                byte ReturnFlag = 0;
                 AccCode = "";
                 AccName = "";
                 Explain = "";
@@ -634,7 +634,7 @@ namespace JallaVo
                 if ((int)drAcc["Return"] == 1)
                 {
 
-                    CVBT = 1;
+                    ReturnFlag = 1;
                     Credit = Debit;
                     Debit = 0;
                     CreditCurr = DebitCurr;
@@ -647,7 +647,7 @@ namespace JallaVo
                 RowId = 0;
                 OrderNo = 1;
 
-                do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 2, Grup, Convert.ToString(drAcc["Code3"]), "N", Region, 0, 0, OrderNo, AdvPercision);
+                do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, ReturnFlag, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 2, Grup, Convert.ToString(drAcc["Code3"]), "N", Region, 0, 0, OrderNo, AdvPercision);
                 if ((int)V_DataRow_Paramaters["ReturnVirement"] != 1 || (int)drAcc["Return"] != 1)
                 {
 
@@ -726,7 +726,7 @@ namespace JallaVo
                         if ((int)drAcc["Return"] == 1)
                         {
 
-                            CVBT = 1;
+                            ReturnFlag = 1;
                             Credit = Debit;
                             Debit = 0;
                             CreditCurr = DebitCurr;
@@ -736,7 +736,7 @@ namespace JallaVo
 
                         RowId = 1;
                         OrderNo = 0;
-                        do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, 0, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 3, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                        do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, ReturnFlag, Region, Style, 0, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 1, 0, 3, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                     }
                 }
 
@@ -752,7 +752,7 @@ namespace JallaVo
 
                             if ((int)drAcc["EbType"] == 1 && (int)drAcc["OrderNo"] == 2 || (Convert.ToString(drAcc["AksEarly"]) == "Y" && (int)drAcc["OrderNo"] == 2 && (int)drAcc["EbType"] == 3))
                             {
-                                CVBT = 0;
+                                ReturnFlag = 0;
                                 AccCode = "";
                                 AccName = "";
                                 Explain = "";
@@ -864,7 +864,7 @@ namespace JallaVo
                                 if ((int)drAcc["Return"] == 1)
                                 {
 
-                                    CVBT = 1;
+                                    ReturnFlag = 1;
                                     Credit = Debit;
                                     Debit = 0;
                                     CreditCurr = DebitCurr;
@@ -961,8 +961,8 @@ namespace JallaVo
                                 }
                                 if (CreditCurr > 0 || DebitCurr > 0)
                                 {
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 4, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
-                                    CVBT = 0;
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, ReturnFlag, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 4, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                                    ReturnFlag = 0;
                                     AccCode = "";
                                     AccName = "";
                                     Explain = "";
@@ -993,7 +993,7 @@ namespace JallaVo
                                     if (Credit < 0)
                                     {
 
-                                        CVBT = 1;
+                                        ReturnFlag = 1;
                                         Debit = Credit * -1;
                                         Credit = 0;
                                         DebitCurr = CreditCurr * -1;
@@ -1004,7 +1004,7 @@ namespace JallaVo
                                     }
 
 
-                                    if (CVBT == 0)
+                                    if (ReturnFlag == 0)
                                     {
                                         if ((int)V_DataRow_Paramaters["RemarkAddFicheNo"] == 1)
                                         {
@@ -1034,7 +1034,7 @@ namespace JallaVo
                                     }
 
                                     RowId = 1;
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, (decimal)drAcc["AmountEb"], (decimal)drAcc["LocalAmountEb"], EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 5, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, ReturnFlag, Region, Style, CostCenter, 0, (decimal)drAcc["AmountEb"], (decimal)drAcc["LocalAmountEb"], EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 5, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                                 }
                                 else
                                 {
@@ -1050,7 +1050,7 @@ namespace JallaVo
 
                             if ((int)drAcc["EbType"] == 2 && (int)drAcc["OrderNo"] == 2 || (Convert.ToString(drAcc["AksEarly"]) == "N" && (int)drAcc["EbType"] == 3))
                             {
-                                CVBT = 0;
+                                ReturnFlag = 0;
                                 AccCode = "";
                                 AccName = "";
                                 Explain = "";
@@ -1169,7 +1169,7 @@ namespace JallaVo
                                 if ((int)drAcc["Return"] == 1)
                                 {
 
-                                    CVBT = 1;
+                                    ReturnFlag = 1;
                                     Credit = Debit;
                                     Debit = 0;
                                     CreditCurr = DebitCurr;
@@ -1265,8 +1265,8 @@ namespace JallaVo
                                 }
                                 if (CreditCurr > 0 || DebitCurr > 0)
                                 {
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 6, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
-                                    CVBT = 0;
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, RowId, Company, dt_date, AccCode, AccName, Explain, Debit, Credit, Currency, Rate, DebitCurr, CreditCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, ReturnFlag, Region, Style, CostCenter, 0, 0, 0, 0, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 6, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                                    ReturnFlag = 0;
                                     AccCode = "";
                                     AccName = "";
                                     Explain = "";
@@ -1297,7 +1297,7 @@ namespace JallaVo
                                     if (Credit < 0)
                                     {
 
-                                        CVBT = 1;
+                                        ReturnFlag = 1;
                                         Debit = Credit * -1;
                                         Credit = 0;
                                         DebitCurr = CreditCurr * -1;
@@ -1308,7 +1308,7 @@ namespace JallaVo
                                     }
 
 
-                                    if (CVBT == 0)
+                                    if (ReturnFlag == 0)
                                     {
                                         if ((int)V_DataRow_Paramaters["RemarkAddFicheNo"] == 1)
                                         {
@@ -1344,7 +1344,7 @@ namespace JallaVo
 
                                     RowId = 1;
                                     OrderNo = 0;
-                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, 3, Company, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, CVBT, Region, Style, CostCenter, 0, (decimal)drAcc["AmountEb"], (decimal)drAcc["LocalAmountEb"], EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 7, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
+                                    do_InsertNewRow_AccFiche(V_TransferType_Buying, 3, Company, dt_date, AccCode, AccName, Explain, Credit, Debit, Currency, Rate, CreditCurr, DebitCurr, Hotel, Operator, InvoiceNo, CInDate, COutDate, VatRatio, Vat, VatCurr, ReturnFlag, Region, Style, CostCenter, 0, (decimal)drAcc["AmountEb"], (decimal)drAcc["LocalAmountEb"], EBSejour, DebitAdvance, CreditAdvance, AdvanceRate, 0, 0, 7, Grup, "", "N", Region, 0, 0, OrderNo, AdvPercision);
                                 }
                                 else
                                 {
